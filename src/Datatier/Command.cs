@@ -1,0 +1,36 @@
+namespace EvsaLio.Datatier
+{
+    public enum Command
+    {
+        deleteRunnerShipmentStopVisitPhotos = 0,
+        departSite = 1,
+        getCurrentRunnerShipmentStopVisitForRunnerShipmentStopID = 2,
+        getFuturePendingRunnerShipments = 3,
+        getPendingRunnerShipmentHeaders = 4,
+        getRunnerRouteCurrentValuesForRunnerUser = 5,
+        getRunnerRouteMapReferences = 6,
+        getRunnerRouteReferences = 7,
+        getRunnerIncidentReasonReferences = 8,
+        getRunnerRouteReferencesByShippingCompanyIDs = 9,
+        getRunnerRouteReferencesThatTouchSite = 10,
+        getRunnerRouteStopsByRunnerRouteID = 11,
+        getRunnerShipmentByTrackingNumber = 12,
+        getRunnerShipmentStopVisits = 13,
+        getSiteReferencesForShippingCompanies = 14,
+        getSystemSettings = 15,
+        loadFromPreloads = 16,
+        login = 17,
+        performEZTransfer = 18,
+        searchRunnerShipmentsMobile = 19,
+        signInRunnerUser = 20,
+        submitMobileErrors = 21,
+        submitRunnerShipmentScan = 22,
+        submitRunnerShipmentIncident = 23,
+        submitRunnerTrackPoints = 24,
+        updateRunnerRouteCurrentDriverFields = 25,
+        uploadRunnerShipmentStopVisitPhoto = 26,
+        uploadRunnerShipmentIncidentPhoto = 27,
+        upsertRunnerShipmentStopVisit = 28,
+        upsertRunnerShipmentStopVisits = 29,
+    }
+}

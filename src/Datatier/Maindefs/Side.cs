@@ -1,0 +1,8 @@
+namespace EvsaLio.Datatier.Maindefs
+{
+    public enum Side
+    {
+        Start,
+        End,
+    }
+}

@@ -1,0 +1,8 @@
+/*
+ * Reply with no fields beyond the base.
+ */
+namespace EvsaLio.Datatier.Messages {
+	public class SubmitRunnerShipmentScanResponse : Response {
+
+	}
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace EvsaLio
+{
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)] public class JsonRequestIgnoreAttribute : Attribute { }
+}
