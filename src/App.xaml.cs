@@ -2056,7 +2056,7 @@ namespace EvsaLio
         {
             Styles.CurrentThemeName = Styles.CurrentThemeName == "Dark" ? "Light" : "Dark";
             Styles.RefreshStyles();
-            await CrossStorage.Secure.InsertObject<string>("Styles.CurrentThemeName", Styles.CurrentThemeName);
+            await CrossStorage.Secure.InsertObject<string>("Preferences.ThemeName", Styles.CurrentThemeName);
         }
 
         static async Task UpdateForCurrentDriverAction(RunnerRouteStop_mobile stop, List<RunnerRouteStop_mobile> stops, string stopDriverAction)

@@ -9,7 +9,7 @@ namespace EvsaLio
 {
 	public static class Vtils
 	{
-		public static T AbsoluteFill<T>(T view)
+		public static T AbsoluteFill<T>(this T view)
 		{
 			var element = view as View;
 
@@ -109,7 +109,7 @@ namespace EvsaLio
 
 			return view;
 		}
-		public static T FillAndExpand<T>(T view)
+		public static T FillAndExpand<T>(this T view)
 		{
 			View element = view as View;
 			if (element == null)
@@ -138,10 +138,11 @@ namespace EvsaLio
 		{
 			return picker.SelectedIndex != -1 ? picker.Items[picker.SelectedIndex] : null;
 		}
-		public static void GridAddRow(Grid grid, int index, params View[] views)
+		public static Grid GridAddRow(this Grid grid, int index, params View[] views)
 		{
 			for (int i = 0; i < views.Length; i++)
 				grid.Children.Add(views[i], i, index);
+			return grid;
 		}
 		public static Label LeftLabel(string text)
 		{
@@ -170,7 +171,7 @@ namespace EvsaLio
 				HorizontalTextAlignment = TextAlignment.Start
 			};
 		}
-		public static async void RotateForever(VisualElement element, uint length = 250, Easing easing = null, CancellationToken? cancellationToken = null)
+		public static async void RotateForever(this VisualElement element, uint length = 250, Easing easing = null, CancellationToken? cancellationToken = null)
 		{
 			if (easing == null)
 				easing = Easing.Linear;
@@ -241,7 +242,7 @@ namespace EvsaLio
 			view.GestureRecognizers.Add(new TapGestureRecognizer() { Command = new Command(() => handler?.Invoke(view, null)) });
 		}
 
-		public static T LabelSetCustomFont<T>(T view, string fontName)
+		public static T LabelSetCustomFont<T>(this T view, string fontName)
 		{
 			Label label = view as Label;
 			if (label == null)

@@ -33,7 +33,7 @@ namespace EvsaLio.Components
         public CheckBox()
         {
             HasShadow = false;
-            CornerRadius = 1f.GetCompatibleCornerRadius();
+            CornerRadius = App.CrossUtils.GetCompatibleCornerRadius(1);
             Padding = 0;
             IsClippedToBounds = true;
 

@@ -1,6 +1,5 @@
 using System;
 using Xamarin.Forms;
-using EvsaLio.Views;
 
 namespace EvsaLio.Components {
   public class CrossBarcodeActionBar : ActionBar {

@@ -20,10 +20,10 @@ namespace EvsaLio.Components
         {
             Children.Clear();
 
-            IndicatorView lastItem = Side == Side.Left ? Indicators.LastOrDefault() : Indicators.FirstOrDefault();
-            LayoutOptions notLastLayoutOptions = Side == Side.Left ? LayoutOptions.Start : LayoutOptions.End;
+            IndicatorView lastItem = Side == Side.Start ? Indicators.LastOrDefault() : Indicators.FirstOrDefault();
+            LayoutOptions notLastLayoutOptions = Side == Side.Start ? LayoutOptions.Start : LayoutOptions.End;
             LayoutOptions lastLayoutOptions =
-                Side == Side.Left ? LayoutOptions.StartAndExpand : LayoutOptions.EndAndExpand;
+                Side == Side.Start ? LayoutOptions.StartAndExpand : LayoutOptions.EndAndExpand;
 
             foreach (IndicatorView indicatorView in Indicators)
             {

@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using EvsaLio.Components;
 using EvsaLio.Datatier.Maindefs;
 using EvsaLio.Datatier.Messages;
-using EvsaLio.Global;
 using EvsaLio.Interfaces;
 using System.IO;
 using Xamarin.Forms;
 using Label = Xamarin.Forms.Label;
-using static EvsaLio.Components.Vtils;
+using static EvsaLio.Vtils;
 using System.Threading.Tasks;
 
 namespace EvsaLio.Forms

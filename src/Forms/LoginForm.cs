@@ -1,9 +1,9 @@
 using System;
 using EvsaLio.Components;
-using EvsaLio.Global;
 using EvsaLio.Interfaces;
+using CheckBox = EvsaLio.Components.CheckBox;
 using Xamarin.Forms;
-using static EvsaLio.Components.Vtils;
+using static EvsaLio.Vtils;
 using System.Threading.Tasks;
 
 namespace EvsaLio.Forms
@@ -95,7 +95,7 @@ namespace EvsaLio.Forms
             verticalStackLayout.Children.Add(_updateVersionUIButton);
 
             // put the vertical stack in a scrollview
-            Content = FillAndExpand(new ScrollView{ Content = verticalStackLayout, Padding = StandardFormPadding()});
+            Content = Vtils.FillAndExpand(new ScrollView{ Content = verticalStackLayout, Padding = StandardFormPadding()});
 
             Styles.RegisterStylable(this);
         }

@@ -39,9 +39,9 @@ namespace EvsaLio.Forms
             };
             topHeaderGrid = grid;
 
-            _trackingNumberField = new Components.Field<Label>(topHeaderGrid, new Point(0, 0), new Point(1, 0), "Tracking Number", contentView: new Label());
-            _partField = new Components.Field<Label>(topHeaderGrid, new Point(0, 1), new Point(1, 1), "Part", contentView: new Label());
-            _shipperNotesField = new Components.Field<Label>(topHeaderGrid, new Point(0, 2), new Point(1, 2), "Shipper Notes", contentView: new Label());
+            _trackingNumberField = new Components.Field<Label>(topHeaderGrid, new Point(0, 0), new Point(1, 0), "Tracking Number", null, new Label());
+            _partField = new Components.Field<Label>(topHeaderGrid, new Point(0, 1), new Point(1, 1), "Part", null, new Label());
+            _shipperNotesField = new Components.Field<Label>(topHeaderGrid, new Point(0, 2), new Point(1, 2), "Shipper Notes", null, new Label());
 
             _separator = new Components.Separator { Opacity = 0.1 };
 

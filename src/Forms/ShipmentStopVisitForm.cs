@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using EvsaLio.Components;
 using EvsaLio.Datatier.Messages;
-using EvsaLio.Datatier.Utils;
 using EvsaLio.Interfaces;
+using CheckBox = EvsaLio.Components.CheckBox;
 using Xamarin.Forms;
 using Xamarin.Forms.Shapes;
 using static EvsaLio.Api;
@@ -149,10 +149,10 @@ namespace EvsaLio.Forms
                 _missingField.EditableComponent.IsToggled = false;
             };
 
-            _doneField.HeaderComponent.VerticalTextAlignment = TextAlignment.Center;
-            _damagedField.HeaderComponent.VerticalTextAlignment = TextAlignment.Center;
-            _missingField.HeaderComponent.VerticalTextAlignment = TextAlignment.Center;
-            _overloadedField.HeaderComponent.VerticalTextAlignment = TextAlignment.Center;
+            ((Label)_doneField.HeaderComponent).VerticalTextAlignment = TextAlignment.Center;
+            ((Label)_damagedField.HeaderComponent).VerticalTextAlignment = TextAlignment.Center;
+            ((Label)_missingField.HeaderComponent).VerticalTextAlignment = TextAlignment.Center;
+            ((Label)_overloadedField.HeaderComponent).VerticalTextAlignment = TextAlignment.Center;
 
             _doneField.EditableComponent.AddToggler(_doneField.HeaderComponent);
             _damagedField.EditableComponent.AddToggler(_damagedField.HeaderComponent);

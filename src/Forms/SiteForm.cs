@@ -5,7 +5,8 @@ using EvsaLio.Components;
 using EvsaLio.Datatier.Maindefs;
 using EvsaLio.Datatier.Messages;
 using EvsaLio.Interfaces;
-using EvsaLio.Styles;
+using static EvsaLio.Styles;
+using IndicatorView = EvsaLio.Components.IndicatorView;
 using Xamarin.Forms;
 
 namespace EvsaLio.Forms {
@@ -173,7 +174,7 @@ namespace EvsaLio.Forms {
 
             SetShipmentHeaders(new List<RunnerShipmentHeader>());
 
-            Styles.Styles.RegisterStylable(this);
+            Styles.RegisterStylable(this);
         }
 
         public void AddOrRemoveRunnerShipmentHeader(RunnerShipmentHeader runnerShipmentHeader, RunnerShipmentStopVisit runnerShipmentStopVisit) {

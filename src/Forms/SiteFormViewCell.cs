@@ -1,8 +1,6 @@
 using EvsaLio.Components;
-using EvsaLio.Constants;
 using EvsaLio.Datatier;
 using EvsaLio.Interfaces;
-using EvsaLio.Models;
 using Xamarin.Forms;
 
 namespace EvsaLio.Forms

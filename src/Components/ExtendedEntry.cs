@@ -1,0 +1,8 @@
+using Xamarin.Forms;
+
+namespace EvsaLio.Components
+{
+    public class ExtendedEntry : Entry
+    {
+    }
+}

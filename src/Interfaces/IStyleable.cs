@@ -1,0 +1,7 @@
+namespace EvsaLio.Interfaces
+{
+    public interface IStyleable
+    {
+        void RefreshStyles(Styles.Theme theme);
+    }
+}

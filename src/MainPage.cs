@@ -1,0 +1,8 @@
+using Xamarin.Forms;
+
+namespace EvsaLio
+{
+    public class MainPage : ContentPage
+    {
+    }
+}
