@@ -37,7 +37,6 @@ namespace EvsaLio.Forms
             _topActionBar = new RouteFormActionBar { SelectionChanged = HandleTopActionBarSelectionChanged };
             _bottomActionBar = new HorizontalTwoLabelActionBar
             {
-                HeightRequest = 50,
                 IsVisible = false,
                 LeftTapped = (sender, args) => RaisePerformAction("drivingTo"),
                 RightTapped = (sender, args) => RaisePerformAction("at"),
