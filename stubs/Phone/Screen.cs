@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
+using EvsaLio.Components;
 using CheckBox = EvsaLio.Components.CheckBox;
 
 namespace EvsaLio.Phone
@@ -43,7 +44,9 @@ namespace EvsaLio.Phone
                 if (alert.Cancel != null)
                     Number(alert.Cancel, new Target { Tap = () => Answer(false) });
             }
-            if (page is ContentPage contentPage)
+            if (Dialog.CurrentDialog != null)
+                Walk(Dialog.CurrentDialog);
+            else if (page is ContentPage contentPage)
                 Walk(contentPage.Content);
             return _text.ToString();
         }
