@@ -10,6 +10,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Plugin.Connectivity;
 using Plugin.Connectivity.Abstractions;
+using Plugin.Geolocator;
 using Plugin.Geolocator.Abstractions;
 using Plugin.Media;
 using SkiaSharp;
@@ -159,6 +160,8 @@ namespace EvsaLio
         static async void Init()
         {
             CrossConnectivity.Current.ConnectivityChanged += HandleConnectivityChanged;
+            CrossGeolocator.Current.PositionChanged += HandleGeolocationTrackerPositionUpdate;
+            await CrossGeolocator.Current.StartListeningAsync(TimeSpan.FromSeconds(10), 10);
 
             Api.IsProcessingQueueChanged += HandleApiIsProcessingQueueChanged;
             Api.ProcessQueueRequest += HandleApiProcessQueueRequest;

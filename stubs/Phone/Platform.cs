@@ -129,9 +129,11 @@ namespace EvsaLio.Phone
             Timer timer = null;
             timer = new Timer(state => _loop.Invoke(() =>
             {
-                if (!callback())
+                if (callback())
+                    timer.Change(interval, Timeout.InfiniteTimeSpan);
+                else
                     timer.Dispose();
-            }), null, interval, interval);
+            }), null, interval, Timeout.InfiniteTimeSpan);
         }
 
         public void QuitApplication() => _loop.Quit();

@@ -71,6 +71,12 @@ namespace EvsaLio.Phone
 
         static TapGestureRecognizer Recognizer(View view) => view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
 
+        static void SendTapped(View view)
+        {
+            foreach (var recognizer in view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
+                recognizer.SendTapped(view);
+        }
+
         static IEnumerable<Element> Children(Element element)
         {
             switch (element)
@@ -122,7 +128,7 @@ namespace EvsaLio.Phone
             switch (element)
             {
                 case CheckBox checkBox:
-                    Number(Texts(checkBox), new Target { Tap = () => Recognizer(checkBox).SendTapped(checkBox) });
+                    Number(Texts(checkBox), new Target { Tap = () => SendTapped(checkBox) });
                     return;
                 case Button button:
                     Number($"({button.Text})", new Target { Tap = button.SendClicked });
@@ -146,11 +152,11 @@ namespace EvsaLio.Phone
                     return;
             }
 
-            if (element is View view && Recognizer(view) is TapGestureRecognizer recognizer && !HasTargets(view))
+            if (element is View view && Recognizer(view) != null && !HasTargets(view))
             {
                 var texts = Texts(view);
                 if (texts.Length > 0)
-                    Number(texts, new Target { Tap = () => recognizer.SendTapped(view) });
+                    Number(texts, new Target { Tap = () => SendTapped(view) });
                 return;
             }
 

@@ -25,7 +25,6 @@ namespace EvsaLio.Server
             .ToDictionary(r => r.command, r => r.GetType());
 
         readonly Store _store;
-        readonly object _lock = new object();
 
         public Handlers(Store store)
         {
@@ -58,7 +57,7 @@ namespace EvsaLio.Server
 
             var command = (string)JObject.Parse(json)["command"] ?? "";
             Response response;
-            lock (_lock)
+            lock (_store)
             {
                 if (!_requestTypes.TryGetValue(command, out var type))
                     response = new Response { ok = false, message = $"Unknown command \"{command}\"" };
@@ -123,7 +122,7 @@ namespace EvsaLio.Server
                     {
                         runnerShipmentHeaders = _store.shipments
                             .Select(s => (shipment: s, stop: s.stops.Find(t => t.runnerRoute_id == req.runnerRoute_id && t.site_id == req.site_id && t.action == req.action)))
-                            .Where(p => p.stop != null)
+                            .Where(p => p.stop != null && IsPending(p.shipment, p.stop))
                             .Select(p => Header(p.shipment, p.stop))
                             .ToList()
                     };
@@ -290,6 +289,19 @@ namespace EvsaLio.Server
                 header.runnerShipmentStopForEzTransferLoadRouteName = _store.routes.Find(r => r._id == next.runnerRoute_id)?.name ?? "";
             }
             return header;
+        }
+
+        /// <summary>
+        /// A stop is pending where it has a current visit (scanned here already), or is not done while
+        /// the shipment has reached it (its previous stop is done). Stops done without a visit are past
+        /// and shipments still on their way are not listed; a scan looks those up.
+        /// </summary>
+        static bool IsPending(StoredShipment shipment, RunnerShipmentStop stop)
+        {
+            if (shipment.visits.Any(v => v.isCurrent && v.runnerShipmentStop_id == stop._id))
+                return true;
+            var previous = shipment.stops.Find(s => s.sortOrder == stop.sortOrder - 1);
+            return !stop.IsDone && (previous == null || previous.IsDone);
         }
 
         Response FuturePending(GetFuturePendingRunnerShipmentsRequest req)

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using EvsaLio.Datatier.Maindefs;
 using EvsaLio.Server;
 
 namespace EvsaLio.Tests
@@ -38,25 +39,42 @@ namespace EvsaLio.Tests
             get { lock (_screens) return string.Join("\n", _lines); }
         }
 
-        public static async Task<PhoneSession> Start(Action<Store> seed = null)
+        public static async Task<PhoneSession> Start(Action<Store> seed = null, params string[] expected)
         {
             var session = new PhoneSession { Server = await ServerHost.StartAsync(0) };
             seed?.Invoke(session.Store);
             session.StartPhone();
-            session.WaitFor("screen: LoginForm", "Login");
+            session.WaitFor(expected.Length > 0 ? expected : new[] { "screen: LoginForm", "] Login" });
+            return session;
+        }
+
+        /// <summary>
+        /// The phone against a server that can't be reached.
+        /// </summary>
+        public static async Task<PhoneSession> StartWithServerDown(params string[] expected)
+        {
+            var session = new PhoneSession { Server = await ServerHost.StartAsync(0) };
+            await session.Server.App.StopAsync();
+            session.StartPhone();
+            session.WaitFor(expected);
             return session;
         }
 
         static string RepositoryRoot()
         {
             var directory = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(directory.FullName, "EvsaLio.slnx")))
+            while (!System.IO.File.Exists(Path.Combine(directory.FullName, "EvsaLio.slnx")))
                 directory = directory.Parent;
             return directory.FullName;
         }
 
         public void StartPhone()
         {
+            lock (_screens)
+            {
+                _screens.Clear();
+                _current.Clear();
+            }
             var info = new ProcessStartInfo("dotnet")
             {
                 RedirectStandardInput = true,
@@ -150,6 +168,54 @@ namespace EvsaLio.Tests
             Send($"type {userNameEntry + 1} {password}", new string('*', password.Length));
             return Tap("Login", expected);
         }
+
+        public string ConnectScanner()
+        {
+            Tap("Scanner not connected", "row: Phone Scanner");
+            var screen = Tap("row: Phone Scanner", "screen:");
+            while (screen.Contains("Scanner not connected"))
+                screen = Send("show", "screen:");
+            return screen;
+        }
+
+        public string OpenMenu(string choice, params string[] expected)
+        {
+            Tap("Menu", choice);
+            return Tap(choice, expected);
+        }
+
+        /// <summary>
+        /// Waits for the server's store to show what the app sent (queued requests go in the background).
+        /// </summary>
+        public void WaitUntil(Func<Store, bool> condition)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (DateTime.UtcNow < deadline)
+            {
+                lock (Store)
+                {
+                    if (condition(Store))
+                        return;
+                }
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException($"The server's store never met the condition. Last screen:\n{Screen}\nOutput:\n{Output}");
+        }
+
+        /// <summary>
+        /// Puts the seed's driver on route 1 at the stop with the given sort order, as the server would
+        /// after an earlier session.
+        /// </summary>
+        public static Action<Store> DriverOnRoute(int stop, string action) => store =>
+        {
+            var route = store.routes.Find(r => r._id == "route-1");
+            route.currentRunnerUser_id = "user-driver";
+            route.currentRunnerRouteStop_id = $"route-1-stop-{stop}";
+            route.currentRunnerStopDriverAction = action;
+        };
+
+        public RunnerShipmentStop Stop(string trackingNumber, int sortOrder) =>
+            Store.Shipment(trackingNumber).stops.Find(s => s.sortOrder == sortOrder);
 
         public async ValueTask DisposeAsync()
         {
