@@ -56,7 +56,8 @@ namespace EvsaLio
         /// </summary>
         public static byte[] ScaleWithLetterBox(byte[] bytes, int width, int height)
         {
-            using (var source = SKBitmap.Decode(bytes))
+            using (var codec = SKCodec.Create(new SKMemoryStream(bytes)))
+            using (var source = codec == null ? null : SKBitmap.Decode(codec))
             {
                 if (source == null)
                     return null;

@@ -211,6 +211,22 @@ namespace EvsaLio.Phone
                         listView.NotifyRowTapped(groupIndex, index, cell);
                 }
             });
+            if (cell is ViewCell rowCell)
+                RowTargets(rowCell.View);
+        }
+
+        /// <summary>
+        /// The views inside a row that take taps of their own, such as photos.
+        /// </summary>
+        void RowTargets(Element element)
+        {
+            foreach (var child in Children(element).Where(c => c != null && IsShown(c)))
+            {
+                if (child is View view && Recognizer(view) != null)
+                    Number($"  in row: {Texts(view)}", new Target { Tap = () => SendTapped(view) });
+                else
+                    RowTargets(child);
+            }
         }
     }
 }
