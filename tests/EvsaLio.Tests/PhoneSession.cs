@@ -49,6 +49,18 @@ namespace EvsaLio.Tests
         }
 
         /// <summary>
+        /// The seed's hub worker logged in at Central Hub with the route selected.
+        /// </summary>
+        public static async Task<PhoneSession> StartHubWorkerOnRoute(string route, Action<Store> seed = null)
+        {
+            var session = await Start(seed);
+            session.LogIn("hub", "hub123", "screen: SiteForm", "Central Hub");
+            session.Tap("Tap to select route", "Select Route");
+            session.Tap($"row: {route}", $"Metro - {route}", "Tap to view");
+            return session;
+        }
+
+        /// <summary>
         /// The phone against a server that can't be reached.
         /// </summary>
         public static async Task<PhoneSession> StartWithServerDown(params string[] expected)

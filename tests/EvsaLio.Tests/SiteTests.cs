@@ -11,15 +11,6 @@ namespace EvsaLio.Tests
     /// </summary>
     public class SiteTests
     {
-        static async Task<PhoneSession> HubWorkerOnRoute(string route)
-        {
-            var session = await PhoneSession.Start();
-            session.LogIn("hub", "hub123", "screen: SiteForm", "Central Hub");
-            session.Tap("Tap to select route", "Select Route");
-            session.Tap($"row: {route}", $"Metro - {route}", "Shipment");
-            return session;
-        }
-
         [Fact]
         public async Task SiteScreenListsUnloadsAndSwitchesToLoads()
         {
@@ -43,7 +34,7 @@ namespace EvsaLio.Tests
         [Fact]
         public async Task EachScanOutcomeIsShownAndSentToTheServer()
         {
-            await using var session = await HubWorkerOnRoute("Route 1");
+            await using var session = await PhoneSession.StartHubWorkerOnRoute("Route 1");
             session.ConnectScanner();
 
             session.Send("scan 1000000003", "Shipment Scanned - 1000000003", "The shipment was marked as unloaded.", "EDIT");
@@ -59,13 +50,13 @@ namespace EvsaLio.Tests
                 session.Store.Scans.Select(s => s.status));
             Assert.Equal(RunnerShipmentStopStatus.completedScanMobile, session.Stop("1000000003", 2).status);
             Assert.Equal(RunnerShipmentStopStatus.completedScanMobile, session.Stop("1000000001", 2).status);
-            Assert.Equal(1, session.Store.Shipment("1000000003").scanHistory.Count);
+            Assert.Single(session.Store.Shipment("1000000003").scanHistory);
         }
 
         [Fact]
         public async Task NotOnRouteShowsHistoryAndPastStopAddsANote()
         {
-            await using var session = await HubWorkerOnRoute("Route 1");
+            await using var session = await PhoneSession.StartHubWorkerOnRoute("Route 1");
             session.ConnectScanner();
 
             session.Send("scan 1000000006", "Shipment not on route - 1000000006");
@@ -86,7 +77,7 @@ namespace EvsaLio.Tests
         [Fact]
         public async Task OverloadAndPreloadScansAreMarkedAndPreloadsLoad()
         {
-            await using var session = await HubWorkerOnRoute("Route 2");
+            await using var session = await PhoneSession.StartHubWorkerOnRoute("Route 2");
             session.ConnectScanner();
             session.Tap("Unloading 0 Shipments", "Loading 2 Shipments");
 
@@ -109,7 +100,7 @@ namespace EvsaLio.Tests
         [Fact]
         public async Task EZTransferMovesTheShipmentToTheOtherRoute()
         {
-            await using var session = await HubWorkerOnRoute("Route 1");
+            await using var session = await PhoneSession.StartHubWorkerOnRoute("Route 1");
 
             session.Tap("EZTransfer 1 shipment from Route 1 to Route 2", "Confirm EZTransfer", "Are you sure you'd like to EZTransfer 1 shipment?");
             session.Tap("YES", "EZTransfer Result", "All shipments were EZTransferred.");
@@ -137,7 +128,7 @@ namespace EvsaLio.Tests
         [Fact]
         public async Task OfflineScansQueueSurviveARestartAndSyncWhenBack()
         {
-            await using var session = await HubWorkerOnRoute("Route 1");
+            await using var session = await PhoneSession.StartHubWorkerOnRoute("Route 1");
             session.ConnectScanner();
 
             session.Send("network off", "screen: SiteForm");
@@ -159,7 +150,7 @@ namespace EvsaLio.Tests
         [Fact]
         public async Task ScannerConnectsDisconnectsAndReconnectsToTheRememberedOne()
         {
-            await using var session = await HubWorkerOnRoute("Route 1");
+            await using var session = await PhoneSession.StartHubWorkerOnRoute("Route 1");
 
             Assert.DoesNotContain("Scanner not connected", session.ConnectScanner());
             session.OpenMenu("Disconnect Scanner", "Scanner not connected, tap to connect");

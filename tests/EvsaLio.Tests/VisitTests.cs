@@ -11,15 +11,6 @@ namespace EvsaLio.Tests
     /// </summary>
     public class VisitTests
     {
-        static async Task<PhoneSession> HubWorkerOnRoute1(System.Action<Server.Store> seed = null)
-        {
-            var session = await PhoneSession.Start(seed);
-            session.LogIn("hub", "hub123", "screen: SiteForm");
-            session.Tap("Tap to select route", "Select Route");
-            session.Tap("row: Route 1", "Unloading 3 Shipments");
-            return session;
-        }
-
         /// <summary>
         /// Taps a check box's label, which toggles it.
         /// </summary>
@@ -29,7 +20,7 @@ namespace EvsaLio.Tests
         [Fact]
         public async Task EditingAVisitSavesItsStatusesNotesAndPhotos()
         {
-            await using var session = await HubWorkerOnRoute1();
+            await using var session = await PhoneSession.StartHubWorkerOnRoute("Route 1");
             session.Tap("row: 1000000004", "screen: ShipmentStopVisitForm", "1000000004", "2015 Civic - Bumper");
 
             Toggle(session, "Unloaded", "Unloaded\n[8] [x]");
@@ -51,7 +42,7 @@ namespace EvsaLio.Tests
         [Fact]
         public async Task DeletingASavedPhotoAndCancellingANewOne()
         {
-            await using var session = await HubWorkerOnRoute1();
+            await using var session = await PhoneSession.StartHubWorkerOnRoute("Route 1");
             session.Tap("row: 1000000003", "screen: ShipmentStopVisitForm");
             Toggle(session, "Damaged", "screen:");
             session.Tap("<camera>", "1 Total");
@@ -77,7 +68,7 @@ namespace EvsaLio.Tests
         [Fact]
         public async Task AFailedQueuedVisitIsReportedAndTakesItsPhotoUploadsAlong()
         {
-            await using var session = await HubWorkerOnRoute1();
+            await using var session = await PhoneSession.StartHubWorkerOnRoute("Route 1");
             session.Tap("row: 1000000004", "screen: ShipmentStopVisitForm");
             Toggle(session, "Damaged", "screen:");
             session.Tap("<camera>", "1 Total");
@@ -100,7 +91,7 @@ namespace EvsaLio.Tests
         [Fact]
         public async Task ReportingAnIncidentNeedsAReasonAndKeepsItsPhoto()
         {
-            await using var session = await HubWorkerOnRoute1();
+            await using var session = await PhoneSession.StartHubWorkerOnRoute("Route 1");
             session.Tap("row: 1000000005", "screen: ShipmentStopVisitForm");
             session.Tap("Report Incident", "screen: IncidentForm", "picker: (none) of Damaged in transit, Lost, Wrong part");
 
@@ -120,7 +111,7 @@ namespace EvsaLio.Tests
         [Fact]
         public async Task HistoryListsTheStopsWithTheirVisitsAndShowsPhotos()
         {
-            await using var session = await HubWorkerOnRoute1(store =>
+            await using var session = await PhoneSession.StartHubWorkerOnRoute("Route 1", store =>
             {
                 store.Files["photo-1"] = Images.MissingImage.Bytes;
                 store.Shipment("1000000003").visits[0].photoFile_ids.Add("photo-1");
@@ -138,7 +129,7 @@ namespace EvsaLio.Tests
         [Fact]
         public async Task SearchFindsShipmentsToEditOrToViewTheirHistory()
         {
-            await using var session = await HubWorkerOnRoute1();
+            await using var session = await PhoneSession.StartHubWorkerOnRoute("Route 1");
             session.OpenMenu("Search Shipments", "screen: ShipmentSearchForm");
 
             session.Type("entry \"Enter partial tracking number...\"", "0000001", "0000001");
