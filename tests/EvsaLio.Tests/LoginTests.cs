@@ -76,7 +76,7 @@ namespace EvsaLio.Tests
             session.Type("entry", session.Server.Url + "/", "ACCEPT");
             var screen = session.Tap("ACCEPT", "screen: LoginForm", "Version 1.0.0 - " + session.Server.Url + "/", "] Login");
             Assert.Contains("<scan>", screen);
-            Assert.Equal(2, session.Store.Commands.Count(c => c == "getSystemSettings"));
+            session.WaitUntil(store => store.Commands.Count(c => c == "getSystemSettings") == 2);
 
             session.LogIn("hub", "hub123", "screen: SiteForm");
             session.Tap("Tap to select route", "Select Route");

@@ -28,7 +28,7 @@ namespace EvsaLio.Tests
             Assert.Contains("row: 1000000011", screen);
             session.Tap("Refresh", "Loading 1 Shipment");
             session.Tap("(pull to refresh)", "Loading 1 Shipment");
-            Assert.Equal(4, session.Store.Commands.Count(c => c == "getPendingRunnerShipmentHeaders"));
+            session.WaitUntil(store => store.Commands.Count(c => c == "getPendingRunnerShipmentHeaders") == 4);
         }
 
         [Fact]
@@ -94,7 +94,7 @@ namespace EvsaLio.Tests
 
             session.Tap("Tap to load 1 preloaded shipment", "Confirm Load Preloads");
             session.Tap("YES", "screen: SiteForm", "Loading 1 Shipment");
-            Assert.False(session.Store.Shipment("1000000010").visits.Single().isPreload);
+            session.WaitUntil(store => !store.Shipment("1000000010").visits.Single().isPreload);
         }
 
         [Fact]
@@ -134,7 +134,7 @@ namespace EvsaLio.Tests
             session.Send("network off", "screen: SiteForm");
             session.Send("scan 1000000004", "Shipment Scanned - 1000000004");
             var screen = session.Tap("OK", "Unloading 2 Shipments");
-            session.Tap("<unsynced>", "Unsynced Changes", "You currently have 2 unsynced changes.");
+            session.Tap("<unsynced> | 2", "Unsynced Changes", "You currently have 2 unsynced changes.");
             session.Tap("OK", "screen: SiteForm");
             Assert.Empty(session.Store.Scans);
 
@@ -144,6 +144,7 @@ namespace EvsaLio.Tests
             session.LogIn("hub", "hub123", "screen: SiteForm");
 
             session.WaitUntil(store => store.Scans.Count == 1 && session.Stop("1000000004", 2).status == RunnerShipmentStopStatus.completedScanMobile);
+            session.Send("show", "] <synced>");
             session.Tap("<synced>", "All Changes Synced", "No changes to sync.");
         }
 

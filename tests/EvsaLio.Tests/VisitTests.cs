@@ -85,6 +85,7 @@ namespace EvsaLio.Tests
             Assert.Contains("\"command\":\"upsertRunnerShipmentStopVisit\"", error.requestJSON);
             Assert.DoesNotContain("LocalId", error.requestJSON);
             Assert.DoesNotContain("uploadRunnerShipmentStopVisitPhoto", session.Store.Commands);
+            session.Send("show", "] <synced>");
             session.Tap("<synced>", "All Changes Synced");
         }
 
