@@ -196,7 +196,7 @@ namespace EvsaLio
         static async Task<Response> Send(Request request, long timeoutMilliseconds = DefaultTimeoutMilliseconds)
         {
             if (!IsConnected)
-                return NetworkError(request);
+                return Failed(request, Strings.NoConnection, true);
 
             try
             {
@@ -208,22 +208,17 @@ namespace EvsaLio
                 using (var httpResponse = await _httpClient.PostAsync(ServerAddress.TrimEnd('/') + "/api", content, cancellationTokenSource.Token))
                 {
                     var body = await httpResponse.Content.ReadAsStringAsync();
-                    Response response;
-                    if (httpResponse.IsSuccessStatusCode)
-                        response = (Response)JsonConvert.DeserializeObject(body, request.ResponseType);
-                    else
-                    {
-                        response = (Response)Activator.CreateInstance(request.ResponseType);
-                        response.ok = false;
-                        response.message = $"The server answered {(int)httpResponse.StatusCode} {httpResponse.ReasonPhrase}.";
-                    }
+                    if (!httpResponse.IsSuccessStatusCode)
+                        return Failed(request, $"The server answered {(int)httpResponse.StatusCode} {httpResponse.ReasonPhrase}.", false);
+
+                    var response = (Response)JsonConvert.DeserializeObject(body, request.ResponseType);
                     response.Request = request;
                     return response;
                 }
             }
             catch (Exception e) when (e is HttpRequestException || e is OperationCanceledException || e is InvalidOperationException || e is UriFormatException)
             {
-                return NetworkError(request);
+                return Failed(request, Strings.NoConnection, true);
             }
         }
 
@@ -240,12 +235,12 @@ namespace EvsaLio
             return content;
         }
 
-        static Response NetworkError(Request request)
+        static Response Failed(Request request, string message, bool isNetworkError)
         {
             var response = (Response)Activator.CreateInstance(request.ResponseType);
             response.ok = false;
-            response.IsNetworkError = true;
-            response.message = Strings.NoConnection;
+            response.IsNetworkError = isNetworkError;
+            response.message = message;
             response.Request = request;
             return response;
         }
@@ -263,7 +258,7 @@ namespace EvsaLio
             await RaiseProcessQueueChanged();
         }
 
-        internal static async Task RaiseProcessQueueChanged()
+        static async Task RaiseProcessQueueChanged()
         {
             if (ProcessQueueChanged == null)
                 return;
