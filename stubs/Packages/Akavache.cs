@@ -57,8 +57,8 @@ namespace Akavache
         public FileBlobCache(string name)
         {
             _path = Path.Combine(BlobCache.DataFolder, name + ".json");
-            _entries = System.IO.File.Exists(_path)
-                ? JsonConvert.DeserializeObject<Dictionary<string, Entry>>(System.IO.File.ReadAllText(_path))
+            _entries = File.Exists(_path)
+                ? JsonConvert.DeserializeObject<Dictionary<string, Entry>>(File.ReadAllText(_path))
                 : new Dictionary<string, Entry>();
         }
 
@@ -91,7 +91,7 @@ namespace Akavache
             lock (_lock)
             {
                 Directory.CreateDirectory(BlobCache.DataFolder);
-                System.IO.File.WriteAllText(_path, JsonConvert.SerializeObject(_entries));
+                File.WriteAllText(_path, JsonConvert.SerializeObject(_entries));
             }
             return Observable.Return(Unit.Default);
         }

@@ -105,7 +105,7 @@ namespace Plugin.Media.Abstractions
 
         public string Path { get; }
 
-        public Stream GetStream() => System.IO.File.OpenRead(Path);
+        public Stream GetStream() => File.OpenRead(Path);
 
         public void Dispose()
         {
@@ -135,7 +135,7 @@ namespace Plugin.Media
                 canvas.Clear(SKColors.LightGray);
                 canvas.DrawCircle(160, 120, 80, paint);
                 using (var data = SKImage.FromBitmap(bitmap).Encode(SKEncodedImageFormat.Jpeg, 80))
-                    System.IO.File.WriteAllBytes(path, data.ToArray());
+                    File.WriteAllBytes(path, data.ToArray());
             }
 
             return Task.FromResult(new MediaFile(path));
