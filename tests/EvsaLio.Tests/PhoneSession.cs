@@ -239,6 +239,8 @@ namespace EvsaLio.Tests
             await Server.App.StopAsync();
             if (Directory.Exists(DataFolder))
                 Directory.Delete(DataFolder, true);
+            if (Output.Contains("phone: unhandled"))
+                throw new InvalidOperationException($"The app threw:\n{Output}");
         }
     }
 }
