@@ -67,17 +67,17 @@ namespace Plugin.Geolocator
     {
         public event EventHandler<PositionEventArgs> PositionChanged;
 
-        public bool IsListening { get; private set; }
+        bool _isListening;
 
         public Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance)
         {
-            IsListening = true;
+            _isListening = true;
             return Task.FromResult(true);
         }
 
         public void ReportPosition(Position position)
         {
-            if (IsListening)
+            if (_isListening)
                 PositionChanged?.Invoke(this, new PositionEventArgs { Position = position });
         }
     }
