@@ -1819,6 +1819,8 @@ namespace EvsaLio
                 {
                     var jobj = (JObject)token;
                     var type = Type.GetType(jobj.GetValue("__type").ToString());
+                    if (!typeof(Request).IsAssignableFrom(type))
+                        throw new JsonSerializationException("Queued item's type is not a Request.");
                     var request = (Request)JsonConvert.DeserializeObject(jobj.ToString(), type);
 
                     int priority = 0;

@@ -52,7 +52,8 @@ namespace EvsaLio
                 {
                     var item = _linkedList.First.Value;
                     _linkedList.RemoveFirst();
-                    _priorityDictionary.Remove(item);
+                    if (!_linkedList.Contains(item))
+                        _priorityDictionary.Remove(item);
                     tcs.SetResult(item);
                 }
                 else
@@ -136,6 +137,8 @@ namespace EvsaLio
                     {
                         var token = (JObject) jToken;
                         var type = System.Type.GetType(token.GetValue("__type").ToString());
+                        if (!typeof(T).IsAssignableFrom(type))
+                            throw new JsonSerializationException("Queued item's type is not a " + typeof(T).Name + ".");
                         var item = (T) JsonConvert.DeserializeObject(token.ToString(), type);
                         _priorityDictionary[item] = priority;
                         Enqueue(item, priority);
@@ -147,9 +150,10 @@ namespace EvsaLio
         public int GetCountWithPriority(int priority)
         {
             var count = 0;
-            foreach (var item in _priorityDictionary)
-                if (item.Value == priority)
-                    count++;
+            lock (_lock)
+                foreach (var item in _priorityDictionary)
+                    if (item.Value == priority)
+                        count++;
 
             return count;
         }
@@ -157,18 +161,19 @@ namespace EvsaLio
         public IEnumerator<T> GetEnumerator()
         {
             lock (_lock)
-                return _linkedList.GetEnumerator();
+                return new List<T>(_linkedList).GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
             lock (_lock)
-                return _linkedList.GetEnumerator();
+                return new List<T>(_linkedList).GetEnumerator();
         }
 
         public int GetPriority(T item)
         {
-            return _priorityDictionary[item];
+            lock (_lock)
+                return _priorityDictionary[item];
         }
 
         public void MoveAfter(T item, T target)
@@ -179,14 +184,20 @@ namespace EvsaLio
             lock (_lock)
             {
                 // Remove before searching for target in order to Ignore item and target incorrectly matching each other.
-                if (!_linkedList.Remove(item))
+                var itemNode = _linkedList.Find(item);
+                if (itemNode == null)
                     return;
+                var previousNode = itemNode.Previous;
+                _linkedList.Remove(itemNode);
 
-                var targetNode = _linkedList.Find(target);
+                var targetNode = _linkedList.Find(target) ?? previousNode;
                 if (targetNode == null)
+                {
+                    _linkedList.AddFirst(itemNode);
                     return;
+                }
 
-                _linkedList.AddAfter(targetNode, item);
+                _linkedList.AddAfter(targetNode, itemNode);
             }
         }
 
@@ -213,8 +224,10 @@ namespace EvsaLio
         {
             lock (_lock)
             {
-                _priorityDictionary.Remove(item);
-                return _linkedList.Remove(item);
+                var removed = _linkedList.Remove(item);
+                if (!_linkedList.Contains(item))
+                    _priorityDictionary.Remove(item);
+                return removed;
             }
         }
 

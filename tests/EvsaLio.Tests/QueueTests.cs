@@ -24,6 +24,20 @@ namespace EvsaLio.Tests
         }
 
         [Fact]
+        public void EqualItemsAndAMoveOntoItselfLoseNothing()
+        {
+            var queue = new AsyncPriorityQueue<string>();
+            queue.Enqueue("scan", 200);
+            queue.Enqueue("scan", 200);
+            queue.Remove("scan");
+            queue.Enqueue("visit", 200);
+            queue.MoveAfter("visit", "visit");
+
+            Assert.Equal(new[] { "scan", "visit" }, queue.ToList());
+            Assert.Equal(200, queue.GetPriority("scan"));
+        }
+
+        [Fact]
         public void ToJsonAndFromJsonKeepTheItemsTheirTypesPrioritiesAndOrder()
         {
             var queue = new AsyncPriorityQueue<Request>();
