@@ -329,7 +329,7 @@ namespace EvsaLio.Forms
                 cellContent.IndicatorStackLayout.Children.Add(new Components.IndicatorView
                 {
                     Color = GetStatusIndicatorColor("skipped"),
-                    Text = GetStatusIndicatorText("skipped") + " TO STOP " + relatedRunnerStop.sortOrder,
+                    Text = GetStatusIndicatorText("skipped") + " TO STOP " + relatedRunnerStop?.sortOrder,
                     HorizontalOptions = LayoutOptions.Start
                 });
                 cellContent.NotesLabel.IsVisible = false;

@@ -581,7 +581,7 @@ namespace EvsaLio.Forms
             if (_runnerShipmentStopVisit.FileNamesToUpload.Count > 0) { return true; }
             if (_runnerShipmentStopVisit.PhotoFileIDsToRemove.Count > 0) { return true; }
             if (_runnerShipmentStopVisit.QueuedFileNamesToRemove.Count > 0) { return true; }
-            if (_runnerShipmentStopVisit.notes != _notesField.EditableComponent.Text) { return true; }
+            if ((_runnerShipmentStopVisit.notes ?? "") != _notesField.EditableComponent.Text) { return true; }
             if (_runnerShipmentStopVisit.isDamaged != _damagedField.EditableComponent.IsToggled) { return true; }
             if (_runnerShipmentStopVisit.status != GetVisitStatusFromCheckBoxes()) { return true; }
 

@@ -661,10 +661,10 @@ namespace EvsaLio.Forms {
                 UpdateEZUnloadBarVisibility();
                 throw new Exception(response.message);
             }
-            SetShipmentHeaders(response.runnerShipmentHeaders);
             if (CurrentRunnerStopHubWorkerAction != targetRunnerStopHubWorkerAction) {
                 App.CurrentRunnerShipmentHeaders.Clear();
             }
+            SetShipmentHeaders(response.runnerShipmentHeaders);
             CurrentRunnerStopHubWorkerAction = targetRunnerStopHubWorkerAction;
             if (CurrentRunnerStopHubWorkerAction == "unload") {
                 CurrentScanMode = ScanMode.Normal;

@@ -29,6 +29,12 @@ namespace EvsaLio.Tests
             session.Tap("Refresh", "Loading 1 Shipment");
             session.Tap("(pull to refresh)", "Loading 1 Shipment");
             session.WaitUntil(store => store.Commands.Count(c => c == "getPendingRunnerShipmentHeaders") == 4);
+
+            // After a switch the listed loads are known without the server.
+            session.Tap("Loading 1 Shipment", "Unloading 3 Shipments");
+            session.Tap("Unloading 3 Shipments", "Loading 1 Shipment");
+            session.Send("network off", "screen: SiteForm");
+            session.Send("scan 1000000011", "Shipment Scanned - 1000000011", "The shipment was marked as loaded.");
         }
 
         [Fact]

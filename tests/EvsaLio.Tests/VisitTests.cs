@@ -20,7 +20,7 @@ namespace EvsaLio.Tests
         [Fact]
         public async Task EditingAVisitSavesItsStatusesNotesAndPhotos()
         {
-            await using var session = await PhoneSession.StartHubWorkerOnRoute("Route 1");
+            await using var session = await PhoneSession.StartHubWorkerOnRoute("Route 1", store => store.Shipment("1000000012").visits[1].notes = null);
             session.Tap("row: 1000000004", "screen: ShipmentStopVisitForm", "1000000004", "2015 Civic - Bumper");
 
             Toggle(session, "Unloaded", "Unloaded\n[8] [x]");
@@ -37,6 +37,15 @@ namespace EvsaLio.Tests
             var visit = session.Store.Shipment("1000000004").visits.Single(v => v.isCurrent && v.runnerShipmentStop_id == stop._id);
             Assert.Equal((RunnerShipmentStopStatus.completedManualMobile, true, "Cracked mount"), (stop.status, stop.isDamaged, visit.notes));
             Assert.True(session.Store.Files.ContainsKey(visit.photoFile_ids[0]));
+
+            // Saving a visit without notes, unedited, changes nothing; the later scan shows the queue is through.
+            session.ConnectScanner();
+            session.Send("scan 1000000012", "Duplicate Scan Found - 1000000012");
+            session.Tap("EDIT", "screen: ShipmentStopVisitForm");
+            session.Tap("Save", "screen: SiteForm");
+            session.Send("scan 5555555555", "Shipment Not Found - 5555555555");
+            session.WaitUntil(store => store.Scans.Count == 2);
+            Assert.Equal(1, session.Store.Commands.Count(c => c == "upsertRunnerShipmentStopVisit"));
         }
 
         [Fact]
@@ -116,6 +125,8 @@ namespace EvsaLio.Tests
             {
                 store.Files["photo-1"] = Images.MissingImage.Bytes;
                 store.Shipment("1000000003").visits[0].photoFile_ids.Add("photo-1");
+                var stop = store.Shipment("1000000005").stops[3];
+                (stop.status, stop.relatedRunnerStop_id) = ("skipped", "stop-not-on-shipment");
             });
             session.Tap("row: 1000000003", "screen: ShipmentStopVisitForm");
 
@@ -125,6 +136,10 @@ namespace EvsaLio.Tests
             session.Tap("in row: (image)", "<close>");
             session.Tap("<close>", "screen: ShipmentHistoryForm");
             session.Tap("Back", "screen: ShipmentStopVisitForm");
+
+            session.Tap("Cancel", "screen: SiteForm");
+            session.Tap("row: 1000000005", "screen: ShipmentStopVisitForm");
+            session.Tap("View History", "screen: ShipmentHistoryForm", "SKIPPED TO STOP");
         }
 
         [Fact]
