@@ -15,7 +15,8 @@ namespace EvsaLio.Components
         /// Bindable, with false as the default value and OneWay as the default binding mode.
         /// </summary>
         public static readonly BindableProperty IsToggledProperty =
-            BindableProperty.Create("IsToggled", typeof(bool), typeof(CheckBox), false, BindingMode.OneWay);
+            BindableProperty.Create("IsToggled", typeof(bool), typeof(CheckBox), false, BindingMode.OneWay,
+                propertyChanged: (bindable, oldValue, newValue) => ((CheckBox) bindable)._label.Opacity = (bool) newValue ? 1 : 0);
 
         public bool IsToggled
         {

@@ -97,10 +97,11 @@ namespace EvsaLio.Components
 
         void HandleChoicePropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // In multi-select mode the handler returns at once, so no other choice is cleared and
-            // ChoiceSelected is not raised.
+            // In multi-select mode the handler only rebuilds the text, so no other choice is cleared
+            // and ChoiceSelected is not raised.
             if (IsMultiSelect)
             {
+                UpdateSelectedItemsEntry();
                 return;
             }
             var selectedChoice = sender as ChoiceListDialogChoice;

@@ -18,6 +18,7 @@ namespace EvsaLio.Components
         readonly StackLayout _content;
         ObservableCollection<ChoiceListDialogChoice> _choices = new ObservableCollection<ChoiceListDialogChoice>();
         int _groupCount = 0;
+        int _filteredCount = 0;
         readonly List<ChoiceListDialogViewCell> _viewCells = new List<ChoiceListDialogViewCell>();
 
         public ChoiceListDialog()
@@ -93,6 +94,8 @@ namespace EvsaLio.Components
         {
             base.Closed();
 
+            foreach(var choice in _choices)
+                choice.PropertyChanged -= HandleChoicePropertyChanged;
             _choices.Clear();
         }
 
@@ -151,13 +154,15 @@ namespace EvsaLio.Components
         {
             _showOptions = options;
 
+            foreach(var choice in _choices)
+                choice.PropertyChanged -= HandleChoicePropertyChanged;
             _choices.Clear();
 
             // First try to unselect extra items
             if(!options.IsMultiSelect) {
                 bool foundSelected = false;
                 foreach(var choice in choices) {
-                    if(choice.Selected) {
+                    if(choice.Selected && !foundSelected) {
                         foundSelected = true; // Found a selected item
                     } else if(foundSelected) {
                         choice.Selected = false; // But there are extra selected ones, deselect them
@@ -169,6 +174,8 @@ namespace EvsaLio.Components
             _filterEntry.IsVisible = options.ShowFilter;
 
             foreach(var choice in choices) {
+                // Store the last selected state, required for cancel/negative value
+                choice.PreviousSelected = choice.Selected;
                 _choices.Add(choice);
             }
 
@@ -202,9 +209,9 @@ namespace EvsaLio.Components
                     }
 
                     // Then sort within group
-                    if(a.Text == "")
+                    if(a.Text == "" && b.Text != "")
                         return -1;
-                    if(b.Text == "")
+                    if(b.Text == "" && a.Text != "")
                         return 1;
 
                     return String.Compare(a.Text, b.Text, StringComparison.Ordinal);
@@ -219,9 +226,6 @@ namespace EvsaLio.Components
             // Group by groupname
             var groups = new List<ChoiceListDialogChoiceGroup>();
             foreach(var choice in filteredChoices) {
-                // Store the last selected state, required for cancel/negative value
-                choice.PreviousSelected = choice.Selected;
-
                 var group = groups.Find(g => g.GroupName == choice.GroupName);
 
                 if(group == null) {
@@ -231,6 +235,7 @@ namespace EvsaLio.Components
                 group.Add(choice);
             }
             _groupCount = groups.Count;
+            _filteredCount = filteredChoices.Count;
 
             if(groups.Count == 0) {
                 _choicesListView.ItemsSource = null;
@@ -251,7 +256,7 @@ namespace EvsaLio.Components
         public void UpdateListViewHeight()
         {
             // Calculate the list view height
-            int totalCount = _choices.Count;
+            int totalCount = _filteredCount;
             if(_groupCount > 1)  // Add extra spacing for group headers
                 totalCount += _groupCount;
 

@@ -150,7 +150,7 @@ namespace EvsaLio.Components
 
         public void UpdateViewable(object value)
         {
-            if (ViewableComponent != null) ViewableComponent.Text = value.ToString();
+            if (ViewableComponent != null) ViewableComponent.Text = value?.ToString();
         }
 
         public void SetMode(bool isViewMode, bool isEnabled = true)

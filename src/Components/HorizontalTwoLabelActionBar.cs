@@ -16,7 +16,7 @@ namespace EvsaLio.Components
             set
             {
                 base.HeightRequest = value;
-                _stackLayout.HeightRequest = value;
+                _grid.HeightRequest = value;
             }
         }
         
