@@ -36,7 +36,7 @@ namespace EvsaLio
 
         public async Task Log(string message)
         {
-            await LocalMachine.InsertObject($"Log.{DateTime.Now}", message);
+            await LocalMachine.InsertObject($"Log.{DateTime.Now:O}", message);
             await LocalMachine.Flush();
         }
 

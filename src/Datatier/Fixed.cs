@@ -72,7 +72,7 @@ namespace EvsaLio.Datatier
 
             public override int GetHashCode()
             {
-                return base.GetHashCode();
+                return (Neg, Int, Frac).GetHashCode();
             }
 
             public override string ToString()
@@ -86,7 +86,7 @@ namespace EvsaLio.Datatier
 
         public static string Format(double d, int decimalCount)
         {
-            var parts = d.ToString().Split('.');
+            var parts = d.ToString(System.Globalization.CultureInfo.InvariantCulture).Split('.');
             var length = parts.Length;
 
             if (length == 0) { return ""; }

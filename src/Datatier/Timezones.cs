@@ -298,15 +298,16 @@ namespace EvsaLio.Datatier {
 		/// <summary>
 		/// Unknown codes are tested against GMT's rule. The window is rebuilt for the timestamp's
 		/// own year, with both ends inclusive; one range is enough because every rule starts and
-		/// ends in the same year. The resolved zone must have a Dst rule.
+		/// ends in the same year. Its ends are the zone's local clock times, standard at the start
+		/// and daylight at the end, turned into UTC. The resolved zone must have a Dst rule.
 		/// </summary>
 		public static bool IsDst(string timezoneCode, long timestamp) {
 			Timezone timezone = GetTimezone(timezoneCode);
 			//"Is this timestamp's year inside the timezone's DST period?" - this is all relative to the timezone passed in, via timezoneCode
 			DateTime thedt = TimestampToDateTime(timestamp);
 			int theyear = thedt.Year;
-			long startDstTimestamp = GetTimestampFromDstDate(theyear, timezone.Dst.StartDstDate);
-			long endDstTimestamp = GetTimestampFromDstDate(theyear, timezone.Dst.EndDstDate);
+			long startDstTimestamp = GetTimestampFromDstDate(theyear, timezone.Dst.StartDstDate) - timezone.UtcOffsetMilliseconds;
+			long endDstTimestamp = GetTimestampFromDstDate(theyear, timezone.Dst.EndDstDate) - timezone.UtcOffsetMilliseconds - timezone.Dst.AdjustmentMilliseconds;
 			return startDstTimestamp <= timestamp && timestamp <= endDstTimestamp;
 		}
 

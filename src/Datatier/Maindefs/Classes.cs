@@ -886,9 +886,8 @@ namespace EvsaLio.Datatier.Maindefs
         /// Compares two lists and records the whole pair, never single items. A count difference is
         /// recorded at once. With equal counts and enforceOrder true, any index whose strings
         /// differ marks a change, so [a, b] against [b, a] is recorded. With enforceOrder false,
-        /// each index checks whether the new string contains the old one as a substring. [a, b]
-        /// against [b, a] is still recorded, because b does not contain a, while [ab] against [abc]
-        /// is not.
+        /// each old string must be in the new list, so [a, b] against [b, a] is not recorded, while
+        /// [ab] against [abc] is.
         /// </summary>
         public void Add(string name, List<string> oldList, List<string> newList, bool enforceOrder=false)
         {
@@ -906,7 +905,7 @@ namespace EvsaLio.Datatier.Maindefs
                 {
                     hasChange = true;
                 }
-                else if ( (!enforceOrder) && (!newList[i].Contains(oldList[i])))
+                else if ( (!enforceOrder) && (!newList.Contains(oldList[i])))
                 {
                     hasChange = true;
                 }
