@@ -51,9 +51,7 @@ namespace EvsaLio
                 if (_linkedList.Count > 0)
                 {
                     var item = _linkedList.First.Value;
-                    _linkedList.RemoveFirst();
-                    if (!_linkedList.Contains(item))
-                        _priorityDictionary.Remove(item);
+                    Remove(item);
                     tcs.SetResult(item);
                 }
                 else
