@@ -223,8 +223,8 @@ namespace EvsaLio
 
                 ColumnSpacing = 0,
                 RowSpacing = 0,
-                ColumnDefinitions = Vtils.ColumnDefinitions(GridLength.Star),
-                RowDefinitions = Vtils.RowDefinitions
+                ColumnDefinitions = ViewUtils.ColumnDefinitions(GridLength.Star),
+                RowDefinitions = ViewUtils.RowDefinitions
                 (
                     GridLength.Star, // root content area
                     GridLength.Auto  // console
@@ -1700,7 +1700,7 @@ namespace EvsaLio
 
         public static void ClearDebugPaintUi()
         {
-            Vtils.EachView(_contentPage, element => element.BackgroundColor = Color.Transparent);
+            ViewUtils.EachView(_contentPage, element => element.BackgroundColor = Color.Transparent);
             Styles.RefreshStyles();
         }
 
@@ -1794,7 +1794,7 @@ namespace EvsaLio
 
         public static void DebugPaintUi()
         {
-            Vtils.EachView(_contentPage, element => element.BackgroundColor = Utils.RandomColor());
+            ViewUtils.EachView(_contentPage, element => element.BackgroundColor = Utils.RandomColor());
         }
 
         static async Task LoadRequestQueue()
@@ -2136,8 +2136,8 @@ namespace EvsaLio
                 BackgroundColor = Color.Transparent;
                 RowSpacing = 0;
                 ColumnSpacing = 0;
-                ColumnDefinitions = Vtils.ColumnDefinitions(GridLength.Star);
-                RowDefinitions = Vtils.RowDefinitions
+                ColumnDefinitions = ViewUtils.ColumnDefinitions(GridLength.Star);
+                RowDefinitions = ViewUtils.RowDefinitions
                 (
                     GridLength.Auto, // Header
                     GridLength.Auto, // CrossBarcodeActionBar

@@ -31,7 +31,7 @@ namespace EvsaLio.Components
             {
                 ColumnSpacing = 0,
                 RowSpacing = 0,
-                RowDefinitions = Vtils.RowDefinitions(GridLength.Auto)
+                RowDefinitions = ViewUtils.RowDefinitions(GridLength.Auto)
             };
             var columnDefinitions = new ColumnDefinitionCollection();
             foreach (var section in Sections)

@@ -317,8 +317,8 @@ namespace EvsaLio.Components
             View = new Grid() {
                 RowSpacing = 0,
                 ColumnSpacing = 5,
-                ColumnDefinitions = Vtils.ColumnDefinitions(GridLength.Star),
-                RowDefinitions = Vtils.RowDefinitions(GridLength.Star),
+                ColumnDefinitions = ViewUtils.ColumnDefinitions(GridLength.Star),
+                RowDefinitions = ViewUtils.RowDefinitions(GridLength.Star),
                 BackgroundColor = Color.Transparent,
                 Children = {
                 },
@@ -393,8 +393,8 @@ namespace EvsaLio.Components
                 RowSpacing = 0,
                 ColumnSpacing = 5,
                 Margin = new Thickness(0, 5),
-                ColumnDefinitions = Vtils.ColumnDefinitions(GridLength.Auto, GridLength.Star),
-                RowDefinitions = Vtils.RowDefinitions(GridLength.Star),
+                ColumnDefinitions = ViewUtils.ColumnDefinitions(GridLength.Auto, GridLength.Star),
+                RowDefinitions = ViewUtils.RowDefinitions(GridLength.Star),
                 Children = {
                 },
             }.GridAddRow(0,

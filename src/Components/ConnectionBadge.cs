@@ -46,8 +46,8 @@ namespace EvsaLio.Components
             };
             _connectedLabel.LabelSetCustomFont("fontawesome");
 
-            RowDefinitions = Vtils.RowDefinitions(GridLength.Auto);
-            ColumnDefinitions = Vtils.ColumnDefinitions(GridLength.Auto);
+            RowDefinitions = ViewUtils.RowDefinitions(GridLength.Auto);
+            ColumnDefinitions = ViewUtils.ColumnDefinitions(GridLength.Auto);
 
             Children.Add(_connectedLabel, 0, 0);
 

@@ -89,7 +89,7 @@ namespace EvsaLio.Components {
         ColumnSpacing           = 0,
         HorizontalOptions       = LayoutOptions.FillAndExpand,
         VerticalOptions         = LayoutOptions.FillAndExpand,
-        ColumnDefinitions       = Vtils.ColumnDefinitions(GridLength.Star, GridLength.Auto, GridLength.Auto)
+        ColumnDefinitions       = ViewUtils.ColumnDefinitions(GridLength.Star, GridLength.Auto, GridLength.Auto)
       };
       
       grid.Children.Add(new StackLayout {

@@ -17,7 +17,7 @@ namespace EvsaLio.Components
 
         public Field(string labelText, string viewablePlaceholderText, T editableComponent = null)
         {
-            Init(null, null, Vtils.LeftLabel(labelText), viewablePlaceholderText, editableComponent);
+            Init(null, null, ViewUtils.LeftLabel(labelText), viewablePlaceholderText, editableComponent);
         }
 
         public Field(Grid parent, Point headerPoint, Point viewableEditablePoint, View headerComponent, string viewablePlaceholderText, T editableComponent = null)
@@ -27,7 +27,7 @@ namespace EvsaLio.Components
 
         public Field(Grid parent, Point headerPoint, Point viewableEditablePoint, string labelText, string viewablePlaceholderText, T editableComponent = null)
         {
-            Init(parent, headerPoint, viewableEditablePoint, Vtils.LeftLabel(labelText), viewablePlaceholderText, editableComponent);
+            Init(parent, headerPoint, viewableEditablePoint, ViewUtils.LeftLabel(labelText), viewablePlaceholderText, editableComponent);
         }
         
         public Field(ICollection<View> parent, View headerComponent, string viewablePlaceholderText, T editableComponent = null)
@@ -37,7 +37,7 @@ namespace EvsaLio.Components
         
         public Field(ICollection<View> parent, string labelText, string viewablePlaceholderText, T editableComponent = null)
         {
-            Init(parent, parent, Vtils.LeftLabel(labelText), viewablePlaceholderText, editableComponent);
+            Init(parent, parent, ViewUtils.LeftLabel(labelText), viewablePlaceholderText, editableComponent);
         }
 
         public Field(ICollection<View> labelParent, ICollection<View> viewableEditableParent, View headerComponent, string viewablePlaceholderText, T editableComponent)
@@ -47,15 +47,15 @@ namespace EvsaLio.Components
 
         public Field(ICollection<View> labelParent, ICollection<View> viewableEditableParent, string labelText, string viewablePlaceholderText, T editableComponent)
         {
-            Init(labelParent, viewableEditableParent, Vtils.LeftLabel(labelText), viewablePlaceholderText, editableComponent);
+            Init(labelParent, viewableEditableParent, ViewUtils.LeftLabel(labelText), viewablePlaceholderText, editableComponent);
         }
 
         private void Init(Grid parent, Point labelPoint, Point viewableEditablePoint, View headerComponent, string viewablePlaceholderText, T editableComponent)
         {
-            double fontSize = Vtils.StandardLabelFontSize();
+            double fontSize = ViewUtils.StandardLabelFontSize();
 
             HeaderComponent = headerComponent;
-            ViewableComponent = viewablePlaceholderText == null ? null : Vtils.RightLabel(viewablePlaceholderText);
+            ViewableComponent = viewablePlaceholderText == null ? null : ViewUtils.RightLabel(viewablePlaceholderText);
             EditableComponent = editableComponent;
 
             if (HeaderComponent is Label headerComponentLabel ) headerComponentLabel.FontSize = fontSize;
@@ -70,10 +70,10 @@ namespace EvsaLio.Components
 
         private void Init(ICollection<View> labelParent, ICollection<View> viewableEditableParent, View headerComponent, string viewablePlaceholderText, T editableComponent)
         {
-            double fontSize = Vtils.StandardLabelFontSize();
+            double fontSize = ViewUtils.StandardLabelFontSize();
 
             HeaderComponent = headerComponent;
-            ViewableComponent = viewablePlaceholderText == null ? null : Vtils.RightLabel(viewablePlaceholderText);
+            ViewableComponent = viewablePlaceholderText == null ? null : ViewUtils.RightLabel(viewablePlaceholderText);
             EditableComponent = editableComponent;
 
             if (HeaderComponent is Label headerComponentLabel ) headerComponentLabel.FontSize = fontSize;
@@ -103,7 +103,7 @@ namespace EvsaLio.Components
 
         public void UpdateHeader(string text)
         {
-            Vtils.EachView(HeaderComponent, (view) =>
+            ViewUtils.EachView(HeaderComponent, (view) =>
             {
                 if (!(view is Label)) return false;
                 ((Label)view).Text = text;

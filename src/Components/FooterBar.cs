@@ -41,9 +41,9 @@ namespace EvsaLio.Components
                 },
             });
 
-            Vtils.Tapped(ConnectionBadge, (sender, e) => { ConnectionBadgeTapped?.Invoke(sender, e); });
+            ViewUtils.Tapped(ConnectionBadge, (sender, e) => { ConnectionBadgeTapped?.Invoke(sender, e); });
             
-            Vtils.Tapped(SimulateScanIconButton, async (sender, e) =>
+            ViewUtils.Tapped(SimulateScanIconButton, async (sender, e) =>
             {
                 await App.SimulateScan();
             });

@@ -12,7 +12,7 @@ namespace EvsaLio.Components
 
         public ImageViewerOverlay()
         {
-            Children.Add(_image = Vtils.AbsoluteFill(new Image
+            Children.Add(_image = ViewUtils.AbsoluteFill(new Image
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand

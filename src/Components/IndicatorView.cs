@@ -29,7 +29,7 @@ namespace EvsaLio.Components
 
         public string FontName
         {
-            set => Vtils.LabelSetCustomFont(_label, value);
+            set => ViewUtils.LabelSetCustomFont(_label, value);
         }
 
         public IndicatorView()

@@ -17,7 +17,7 @@ namespace EvsaLio.Components
                 VerticalOptions = LayoutOptions.FillAndExpand,
                 IsShowingUser = true,
             };
-            Vtils.AbsoluteFill(Map);
+            ViewUtils.AbsoluteFill(Map);
             Children.Add(Map);
 
             var closeButton = new IconButton

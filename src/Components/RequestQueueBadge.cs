@@ -76,8 +76,8 @@ namespace EvsaLio.Components
                 VerticalTextAlignment = TextAlignment.Center
             };
 
-            RowDefinitions = Vtils.RowDefinitions(GridLength.Auto);
-            ColumnDefinitions = Vtils.ColumnDefinitions(GridLength.Auto);
+            RowDefinitions = ViewUtils.RowDefinitions(GridLength.Auto);
+            ColumnDefinitions = ViewUtils.ColumnDefinitions(GridLength.Auto);
 
             Children.Add(_queueEmptyLabel, 0, 0);
             Children.Add(_queueOccupiedLabel, 0, 0);

@@ -39,8 +39,8 @@ namespace EvsaLio.Forms
 			{
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 				VerticalOptions = LayoutOptions.FillAndExpand,
-				ColumnDefinitions = Vtils.ColumnDefinitions(GridLength.Star),
-				RowDefinitions = Vtils.RowDefinitions(GridLength.Star)
+				ColumnDefinitions = ViewUtils.ColumnDefinitions(GridLength.Star),
+				RowDefinitions = ViewUtils.RowDefinitions(GridLength.Star)
 			};
 
 			list.Children.Add(_listView, 0, 0);
@@ -210,8 +210,8 @@ namespace EvsaLio.Forms
 				RowSpacing = 0,
 				ColumnSpacing = 0,
 				BackgroundColor = Color.Transparent,
-				ColumnDefinitions = Vtils.ColumnDefinitions(GridLength.Star),
-				RowDefinitions = Vtils.RowDefinitions(GridLength.Star)
+				ColumnDefinitions = ViewUtils.ColumnDefinitions(GridLength.Star),
+				RowDefinitions = ViewUtils.RowDefinitions(GridLength.Star)
 			};
 
 			content.Children.Add(DriverFormHeaderViewCellContent = new DriverFormHeaderViewCellContent(), 0, 0);
@@ -239,8 +239,8 @@ namespace EvsaLio.Forms
 				RowSpacing = 0,
 				ColumnSpacing = 1,
 				BackgroundColor = Color.Transparent,
-				ColumnDefinitions = Vtils.ColumnDefinitions(GridLength.Star, GridLength.Auto),
-				RowDefinitions = Vtils.RowDefinitions(GridLength.Star),
+				ColumnDefinitions = ViewUtils.ColumnDefinitions(GridLength.Star, GridLength.Auto),
+				RowDefinitions = ViewUtils.RowDefinitions(GridLength.Star),
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 				VerticalOptions = LayoutOptions.FillAndExpand
 			};
@@ -290,8 +290,8 @@ namespace EvsaLio.Forms
 				RowSpacing = 0,
 				ColumnSpacing = 1,
 				BackgroundColor = Color.Transparent,
-				ColumnDefinitions = Vtils.ColumnDefinitions(GridLength.Auto),
-				RowDefinitions = Vtils.RowDefinitions(GridLength.Star),
+				ColumnDefinitions = ViewUtils.ColumnDefinitions(GridLength.Auto),
+				RowDefinitions = ViewUtils.RowDefinitions(GridLength.Star),
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 				VerticalOptions = LayoutOptions.FillAndExpand
 			};

@@ -7,7 +7,7 @@ using EvsaLio.Interfaces;
 using System.IO;
 using Xamarin.Forms;
 using Label = Xamarin.Forms.Label;
-using static EvsaLio.Vtils;
+using static EvsaLio.ViewUtils;
 using System.Threading.Tasks;
 
 namespace EvsaLio.Forms

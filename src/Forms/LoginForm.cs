@@ -3,7 +3,7 @@ using EvsaLio.Components;
 using EvsaLio.Interfaces;
 using CheckBox = EvsaLio.Components.CheckBox;
 using Xamarin.Forms;
-using static EvsaLio.Vtils;
+using static EvsaLio.ViewUtils;
 using System.Threading.Tasks;
 
 namespace EvsaLio.Forms
@@ -95,7 +95,7 @@ namespace EvsaLio.Forms
             verticalStackLayout.Children.Add(_updateVersionUIButton);
 
             // put the vertical stack in a scrollview
-            Content = Vtils.FillAndExpand(new ScrollView{ Content = verticalStackLayout, Padding = StandardFormPadding()});
+            Content = ViewUtils.FillAndExpand(new ScrollView{ Content = verticalStackLayout, Padding = StandardFormPadding()});
 
             Styles.RegisterStylable(this);
         }

@@ -57,8 +57,8 @@ namespace EvsaLio.Forms
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand,
-                ColumnDefinitions = Vtils.ColumnDefinitions(GridLength.Star),
-                RowDefinitions = Vtils.RowDefinitions(GridLength.Star)
+                ColumnDefinitions = ViewUtils.ColumnDefinitions(GridLength.Star),
+                RowDefinitions = ViewUtils.RowDefinitions(GridLength.Star)
             };
             list.Children.Add(_listView, 0, 0);
             list.Children.Add(_tryAgainOverlay, 0, 0);

@@ -34,8 +34,8 @@ namespace EvsaLio.Forms
                 ColumnSpacing = 10,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.Start,
-                ColumnDefinitions = Vtils.ColumnDefinitions(GridLength.Auto, GridLength.Star),
-                RowDefinitions = Vtils.RowDefinitions(3, GridLength.Auto)
+                ColumnDefinitions = ViewUtils.ColumnDefinitions(GridLength.Auto, GridLength.Star),
+                RowDefinitions = ViewUtils.RowDefinitions(3, GridLength.Auto)
             };
             topHeaderGrid = grid;
 
@@ -64,8 +64,8 @@ namespace EvsaLio.Forms
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand,
-                ColumnDefinitions = Vtils.ColumnDefinitions(GridLength.Star),
-                RowDefinitions = Vtils.RowDefinitions(GridLength.Star)
+                ColumnDefinitions = ViewUtils.ColumnDefinitions(GridLength.Star),
+                RowDefinitions = ViewUtils.RowDefinitions(GridLength.Star)
             };
             Grid listContainerGrid = grid;
             listContainerGrid.Children.Add(_listView, 0, 0);

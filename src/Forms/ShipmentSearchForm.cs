@@ -111,10 +111,10 @@ namespace EvsaLio.Forms
                     {
                         HorizontalOptions = LayoutOptions.FillAndExpand,
                         VerticalOptions = LayoutOptions.FillAndExpand,
-                        ColumnDefinitions = Vtils.ColumnDefinitions(
+                        ColumnDefinitions = ViewUtils.ColumnDefinitions(
                             GridLength.Star
                         ),
-                        RowDefinitions = Vtils.RowDefinitions(
+                        RowDefinitions = ViewUtils.RowDefinitions(
                             GridLength.Star
                         ),
                         Children =

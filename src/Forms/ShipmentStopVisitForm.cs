@@ -94,8 +94,8 @@ namespace EvsaLio.Forms
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.Start,
 
-                ColumnDefinitions = Vtils.ColumnDefinitions(GridLength.Auto, GridLength.Star),
-                RowDefinitions = Vtils.RowDefinitions(3, GridLength.Auto)
+                ColumnDefinitions = ViewUtils.ColumnDefinitions(GridLength.Auto, GridLength.Star),
+                RowDefinitions = ViewUtils.RowDefinitions(3, GridLength.Auto)
             };
 
             _trackingNumberField = new Field<Label>(baseInfoGrid, new Point(0, 0), new Point(1, 0), "Tracking Number", null, new Label());
@@ -112,8 +112,8 @@ namespace EvsaLio.Forms
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.Start,
 
-                ColumnDefinitions = Vtils.ColumnDefinitions(GridLength.Auto, GridLength.Star, GridLength.Auto, GridLength.Star),
-                RowDefinitions = Vtils.RowDefinitions(2, GridLength.Auto)
+                ColumnDefinitions = ViewUtils.ColumnDefinitions(GridLength.Auto, GridLength.Star, GridLength.Auto, GridLength.Star),
+                RowDefinitions = ViewUtils.RowDefinitions(2, GridLength.Auto)
             };
 
             _doneField = new Field<CheckBox>(visitStatusesGrid, new Point(1, 0), new Point(0, 0), "", null, new CheckBox());
@@ -165,7 +165,7 @@ namespace EvsaLio.Forms
             _notesField.EditableComponent.Margin = new Thickness(10, 10, 10, 0);
 
             // Image List
-            _imageListLabel = Vtils.LeftLabel("Photos");
+            _imageListLabel = ViewUtils.LeftLabel("Photos");
             _imageListLabel.Margin = new Thickness(10, 10, 10, 0);
 
             _imageList = new ImageList

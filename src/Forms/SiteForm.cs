@@ -129,9 +129,9 @@ namespace EvsaLio.Forms {
             var grid = new Grid {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand,
-                ColumnDefinitions = Vtils.ColumnDefinitions(
+                ColumnDefinitions = ViewUtils.ColumnDefinitions(
                     GridLength.Star),
-                RowDefinitions = Vtils.RowDefinitions(
+                RowDefinitions = ViewUtils.RowDefinitions(
                     GridLength.Star),
             };
 

@@ -92,8 +92,8 @@ namespace EvsaLio.Forms
 				ColumnSpacing = 7,
 				RowSpacing = 7,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
-				ColumnDefinitions = Vtils.ColumnDefinitions(GridLength.Auto, GridLength.Star),
-				RowDefinitions = Vtils.RowDefinitions(GridLength.Auto, GridLength.Auto,GridLength.Auto)
+				ColumnDefinitions = ViewUtils.ColumnDefinitions(GridLength.Auto, GridLength.Star),
+				RowDefinitions = ViewUtils.RowDefinitions(GridLength.Auto, GridLength.Auto,GridLength.Auto)
 			};
 			
 			dates.Children.Add(StartingSiteHeaderLabel, 0, 0);

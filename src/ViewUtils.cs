@@ -7,7 +7,7 @@ using Xamarin.Forms;
 
 namespace EvsaLio
 {
-	public static class Vtils
+	public static class ViewUtils
 	{
 		public static T AbsoluteFill<T>(this T view)
 		{
@@ -25,7 +25,7 @@ namespace EvsaLio
 		}
 		public static ColumnDefinitionCollection ColumnDefinitions(int count, GridLength length)
 		{
-			return Vtils.ColumnDefinitions(Utils.Repeat(count, () => length).ToArray());
+			return ColumnDefinitions(Utils.Repeat(count, () => length).ToArray());
 		}
 		public static ColumnDefinitionCollection ColumnDefinitions(params GridLength[] lengths)
 		{
@@ -60,18 +60,18 @@ namespace EvsaLio
 					continue;
 				}
 
-				var w = top.Pop();
-				if (callback(w))
+				var element = top.Pop();
+				if (callback(element))
 					return;
 
 				IList<VisualElement> children = null;
-				if (w is ContentPage contentPage)
+				if (element is ContentPage contentPage)
 					children = new List<VisualElement> { contentPage.Content };
-				else if (w is ContentView contentView)
+				else if (element is ContentView contentView)
 					children = new List<VisualElement> { contentView.Content };
-				else if (w is ScrollView scrollView)
+				else if (element is ScrollView scrollView)
 					children = new List<VisualElement> { scrollView.Content };
-				else if (w is TrackedListView trackedListView)
+				else if (element is TrackedListView trackedListView)
 				{
 					try
 					{
@@ -85,13 +85,13 @@ namespace EvsaLio
 					}
 					catch (Exception e) { Utils.Log(e.Message); }
 				}
-				else if (w is StackLayout stackLayout)
+				else if (element is StackLayout stackLayout)
 					children = stackLayout.Children.Cast<VisualElement>().ToList();
-				else if (w is AbsoluteLayout absoluteLayout)
+				else if (element is AbsoluteLayout absoluteLayout)
 					children = absoluteLayout.Children.Cast<VisualElement>().ToList();
-				else if (w is RelativeLayout relativeLayout)
+				else if (element is RelativeLayout relativeLayout)
 					children = relativeLayout.Children.Cast<VisualElement>().ToList();
-				else if (w is Grid grid)
+				else if (element is Grid grid)
 					children = grid.Children.Cast<VisualElement>().ToList();
 
 				if (children != null)
@@ -184,7 +184,7 @@ namespace EvsaLio
 		}
 		public static RowDefinitionCollection RowDefinitions(int count, GridLength length)
 		{
-			return Vtils.RowDefinitions(Utils.Repeat(count, () => length).ToArray());
+			return RowDefinitions(Utils.Repeat(count, () => length).ToArray());
 		}
 		public static RowDefinitionCollection RowDefinitions(params GridLength[] lengths)
 		{
