@@ -253,7 +253,7 @@ namespace EvsaLio
             if (ProcessQueueRequest != null)
                 await ProcessQueueRequest(request, RequestQueue);
             else
-                RequestQueue.Enqueue(request, 0);
+                RequestQueue.Enqueue(request, RequestPriority.Low);
 
             await RaiseProcessQueueChanged();
         }

@@ -411,7 +411,7 @@ namespace EvsaLio
                 case Command.uploadRunnerShipmentIncidentPhoto:
                 case Command.upsertRunnerShipmentStopVisit:
                 case Command.upsertRunnerShipmentStopVisits:
-                    queue.Enqueue(requestToQueue, 200);
+                    queue.Enqueue(requestToQueue, RequestPriority.High);
                     return;
             }
 
@@ -431,10 +431,10 @@ namespace EvsaLio
                     }
                 }
 
-                queue.Enqueue(requestToQueue, 100);
+                queue.Enqueue(requestToQueue, RequestPriority.Medium);
             }
             else
-                queue.Enqueue(requestToQueue, 0);
+                queue.Enqueue(requestToQueue, RequestPriority.Low);
         }
 
         static async Task HandleApiProcessQueueChanged()
@@ -812,7 +812,7 @@ namespace EvsaLio
             }
 
             var loginResponse = await Api.Login(e.Identifier, e.Password, Utils.NowMilliseconds());
-            if (!loginResponse.ok && loginResponse.code == 2)
+            if (!loginResponse.ok && loginResponse.code == ErrorCode.clientTimestampOutOfSync)
             {
                 LoadingOverlay.Hide();
                 var message2 = Device.RuntimePlatform == Device.Android
@@ -1823,7 +1823,7 @@ namespace EvsaLio
                         throw new JsonSerializationException("Queued item's type is not a Request.");
                     var request = (Request)JsonConvert.DeserializeObject(jobj.ToString(), type);
 
-                    int priority = 0;
+                    int priority = RequestPriority.Low;
 
                     switch (request.Command)
                     {
@@ -1834,11 +1834,11 @@ namespace EvsaLio
                         case Command.uploadRunnerShipmentIncidentPhoto:
                         case Command.upsertRunnerShipmentStopVisit:
                         case Command.upsertRunnerShipmentStopVisits:
-                            priority = 200;
+                            priority = RequestPriority.High;
                             break;
 
                         case Command.submitRunnerTrackPoints:
-                            priority = 100;
+                            priority = RequestPriority.Medium;
                             break;
 
                         case Command.submitRunnerShipmentIncident:
@@ -2152,15 +2152,15 @@ namespace EvsaLio
                 CrossBarcodeActionBar = new CrossBarcodeActionBar();
                 FooterBar = new FooterBar();
 
-                Children.Add(HeaderBar, 0, 0);
-                Children.Add(FooterBar, 0, 3);
+                Children.Add(HeaderBar, 0, HeaderIndex);
+                Children.Add(FooterBar, 0, FooterIndex);
             }
 
             public void SetForm(Form form)
             {
                 if (form.HeaderVisible && !Children.Contains(HeaderBar))
                 {
-                    Children.Add(HeaderBar, 0, 0);
+                    Children.Add(HeaderBar, 0, HeaderIndex);
                 }
                 else if (!form.HeaderVisible && Children.Contains(HeaderBar))
                 {
@@ -2173,11 +2173,11 @@ namespace EvsaLio
                 }
                 else if (!(form is LoginForm) && !Children.Contains(CrossBarcodeActionBar))
                 {
-                    Children.Add(CrossBarcodeActionBar, 0, 1);
+                    Children.Add(CrossBarcodeActionBar, 0, CrossBarcodeActionbarIndex);
                 }
 
                 if (!Children.Contains(form))
-                    Children.Add(form, 0, 2);
+                    Children.Add(form, 0, ContentIndex);
             }
         }
     }

@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using EvsaLio.Datatier.Maindefs;
 using static EvsaLio.Datatier.Utils;
 
 namespace EvsaLio.Datatier {
@@ -227,7 +228,7 @@ namespace EvsaLio.Datatier {
 		/// Scans the month of timestamp day by day, forward for positive which and backward for
 		/// negative which, counting Sundays until the count reaches |which|. If the 1st is a
 		/// Sunday, which 2 stops on day 8. If the count is never reached, or which is 0, it returns
-		/// 999999999999999.
+		/// Constants.nullTimestamp.
 		/// </summary>
 		private static long GetTimestampOfNthSunday(long timestamp, int which) {
 			DateTime dt = TimestampToDateTime(timestamp);
@@ -248,7 +249,7 @@ namespace EvsaLio.Datatier {
 						return DateTimeToTimestamp(thedt);
 					}
 				}
-				return 999999999999999;
+				return Constants.nullTimestamp;
 			};
 
 			Func<long> fromStart = () => {
@@ -262,7 +263,7 @@ namespace EvsaLio.Datatier {
 						return DateTimeToTimestamp(thedt);
 					}
 				}
-				return 999999999999999;
+				return Constants.nullTimestamp;
 			};
 
 			if (which > 0) {
@@ -270,7 +271,7 @@ namespace EvsaLio.Datatier {
 			} else if (which < 0) {
 				return fromEnd();
 			} else {
-				return 999999999999999;
+				return Constants.nullTimestamp;
 			}
 		}
 

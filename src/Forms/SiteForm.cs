@@ -685,8 +685,8 @@ namespace EvsaLio.Forms {
             if (_waitUntilPriorityEmptyWaiter != null) {
                 return _waitUntilPriorityEmptyWaiter.Task;
             }
-            _waitUntilPriorityEmptyWaiter = RequestQueueWaiter.WaitUntilPriorityEmpty(200, waiter => {
-                var count = Api.RequestQueue.GetCountWithPriority(200);
+            _waitUntilPriorityEmptyWaiter = RequestQueueWaiter.WaitUntilPriorityEmpty(RequestPriority.High, waiter => {
+                var count = Api.RequestQueue.GetCountWithPriority(RequestPriority.High);
                 if (count > 0) {
                     App.DisplayCancelableLoadingDialog($"Waiting for {count} pending request{(count == 1 ? "" : "s")}.", HandleWaitForHighPriorityRequestsOverlayCancel);
                     return;

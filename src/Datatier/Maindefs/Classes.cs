@@ -304,8 +304,8 @@ namespace EvsaLio.Datatier.Maindefs
         /// Role checks compare runnerUserKind_id with fixed kind IDs. Any other value, null
         /// included, gives false for both, and only one of them can be true at a time.
         /// </summary>
-        public bool IsDriver => runnerUserKind_id == "33e709fb-2004-49ca-9b97-f2769f27dfe3";
-        public bool IsHubWorker => runnerUserKind_id == "20f7bf42-7331-4d4d-abd4-334c017f2c0b";
+        public bool IsDriver => runnerUserKind_id == RunnerUserKindID.driver;
+        public bool IsHubWorker => runnerUserKind_id == RunnerUserKindID.hubWorker;
 
         /// <summary>
         /// Builds a short display name from the trimmed names: the first initial uppercased, a
@@ -475,11 +475,11 @@ namespace EvsaLio.Datatier.Maindefs
         public string startingRoute_id = Constants.nullID;
         public string startingSite_id = Constants.nullID;
         public string part_id = Constants.nullID;
-        public string kind_id = "cecb5183-50f0-43e9-aa14-1f5f34b08663";
+        public string kind_id = RunnerShipmentKindID.sales;
         public string finalRoute_id = Constants.nullID;
         public string finalHubSite_id = Constants.nullID;
         public bool isTesting = false;
-        public string status_id = "8191ead6-1a97-4210-94dd-c73a15ab59d1";
+        public string status_id = RunnerShipmentStatusID.readyToShip;
         public string returnRequestReason_id = Constants.nullID;
         public string returnRequestUser_id = Constants.nullID;
         public long returnRequestTimestamp = Constants.nullTimestamp;
@@ -657,7 +657,7 @@ namespace EvsaLio.Datatier.Maindefs
         public string finalHubSite_id = Constants.nullID;
         public string finalRoute_id = Constants.nullID;
         public string futureRunnerRouteStop_id = Constants.nullID;
-        public string kind_id = "cecb5183-50f0-43e9-aa14-1f5f34b08663";
+        public string kind_id = RunnerShipmentKindID.sales;
         public string invoiceNumber = Constants.nullDate;
         public string nextRunnerRoute_id = Constants.nullID;
         public string notes = Constants.nullDate;
@@ -679,7 +679,7 @@ namespace EvsaLio.Datatier.Maindefs
         public string shippingCompany_id = Constants.nullID;
         public string startingRoute_id = Constants.nullID;
         public string startingSite_id = Constants.nullID;
-        public string status_id = "8191ead6-1a97-4210-94dd-c73a15ab59d1";
+        public string status_id = RunnerShipmentStatusID.readyToShip;
         public string trackingNumber = Constants.nullDate;
         public string partDescription = Constants.nullDate;
         public string partHollanderCode = Constants.nullDate;
