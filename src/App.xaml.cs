@@ -497,15 +497,15 @@ namespace EvsaLio
                         var res = (UploadRunnerShipmentStopVisitPhotoResponse)response;
                         foreach (var item in queue.ToList())
                         {
-                            if (item == req || !(item is DeleteRunnerShipmentStopVisitPhotosRequest req2))
+                            if (item == req || !(item is DeleteRunnerShipmentStopVisitPhotosRequest deleteRequest))
                                 continue;
 
-                            foreach (var fileNameToResolve in req2.QueuedFileNamesToResolve.ToList())
+                            foreach (var fileNameToResolve in deleteRequest.QueuedFileNamesToResolve.ToList())
                             {
                                 if (req.runnerShipmentStopVisitData.FileName == fileNameToResolve)
                                 {
-                                    req2.photoFile_ids.Add(res.file_id);
-                                    req2.QueuedFileNamesToResolve.Remove(fileNameToResolve);
+                                    deleteRequest.photoFile_ids.Add(res.file_id);
+                                    deleteRequest.QueuedFileNamesToResolve.Remove(fileNameToResolve);
                                 }
                             }
                         }
@@ -515,10 +515,6 @@ namespace EvsaLio
 
                 case UploadRunnerShipmentIncidentPhotoRequest _:
                     {
-                        if (!response.ok)
-                            return true;
-
-                        var res = (UploadRunnerShipmentIncidentPhotoResponse)response;
                         return true;
                     }
 
@@ -553,17 +549,17 @@ namespace EvsaLio
                         var res = (UpsertRunnerShipmentStopVisitResponse)response;
                         foreach (var item in queue.ToList())
                         {
-                            if (item is UpsertRunnerShipmentStopVisitRequest itemReq && itemReq.runnerShipmentStopVisit.TrackingNumber == req.runnerShipmentStopVisit.TrackingNumber && response.ok)
-                                itemReq.runnerShipmentStopVisit._id = res.runnerShipmentStopVisit._id;
-                            else if (response.ok && item is UploadRunnerShipmentStopVisitPhotoRequest itemReq2 && req.runnerShipmentStopVisit.LocalId == itemReq2.LocalVisitId)
+                            if (item is UpsertRunnerShipmentStopVisitRequest upsertRequest && upsertRequest.runnerShipmentStopVisit.TrackingNumber == req.runnerShipmentStopVisit.TrackingNumber && response.ok)
+                                upsertRequest.runnerShipmentStopVisit._id = res.runnerShipmentStopVisit._id;
+                            else if (response.ok && item is UploadRunnerShipmentStopVisitPhotoRequest uploadRequest && req.runnerShipmentStopVisit.LocalId == uploadRequest.LocalVisitId)
                             {
-                                itemReq2.runnerShipmentStopVisit_id = res.runnerShipmentStopVisit._id;
-                                itemReq2.RunnerRouteId = res.runnerShipmentStopVisit.runnerRoute_id;
+                                uploadRequest.runnerShipmentStopVisit_id = res.runnerShipmentStopVisit._id;
+                                uploadRequest.RunnerRouteId = res.runnerShipmentStopVisit.runnerRoute_id;
                             }
-                            else if (response.ok && item is DeleteRunnerShipmentStopVisitPhotosRequest itemReq3 && req.runnerShipmentStopVisit.LocalId == itemReq3.LocalVisitId)
+                            else if (response.ok && item is DeleteRunnerShipmentStopVisitPhotosRequest deleteRequest && req.runnerShipmentStopVisit.LocalId == deleteRequest.LocalVisitId)
                             {
-                                itemReq3.runnerShipmentStopVisit_id = res.runnerShipmentStopVisit._id;
-                                itemReq3.RunnerRouteId = res.runnerShipmentStopVisit.runnerRoute_id;
+                                deleteRequest.runnerShipmentStopVisit_id = res.runnerShipmentStopVisit._id;
+                                deleteRequest.RunnerRouteId = res.runnerShipmentStopVisit.runnerRoute_id;
                             }
                         }
 
@@ -622,8 +618,8 @@ namespace EvsaLio
                 case DriverForm _:
                     AudioPlayers.Error.Play();
 
-                    var result1 = await DisplayColoredAlert("Error", "You can only scan shipments while at a site. Tap \"ARRIVE\" to arrive at the next site.", "OK", "ARRIVE", Color.Orange, Color.Black);
-                    if (result1.IsCanceled || result1.IsPositive)
+                    var result = await DisplayColoredAlert("Error", "You can only scan shipments while at a site. Tap \"ARRIVE\" to arrive at the next site.", "OK", "ARRIVE", Color.Orange, Color.Black);
+                    if (result.IsCanceled || result.IsPositive)
                     {
                         return;
                     }
@@ -815,14 +811,14 @@ namespace EvsaLio
             if (!loginResponse.ok && loginResponse.code == ErrorCode.clientTimestampOutOfSync)
             {
                 LoadingOverlay.Hide();
-                var message2 = Device.RuntimePlatform == Device.Android
+                var settingsMessage = Device.RuntimePlatform == Device.Android
                     ? "Would you like to open the date and time settings to adjust this?"
                     : "Would you like to open settings to adjust this? " +
                       "You'll need to go to \"General > Date & Time\" " +
                       "then ensure either \"Set Automatically\" is turned on, or that the time is set correctly.";
 
-                var result1 = (bool)await DisplayAlert("Login Failed", $"{loginResponse.message}\n\n{message2}", "YES", "NO");
-                if (result1)
+                var openSettings = (bool)await DisplayAlert("Login Failed", $"{loginResponse.message}\n\n{settingsMessage}", "YES", "NO");
+                if (openSettings)
                     CrossUtils.OpenDateAndTimeSettings();
 
                 return;
@@ -895,8 +891,8 @@ namespace EvsaLio
                 message += "\n\n";
                 message += "Saying no will clear you from this route.";
 
-                var result2 = (bool)await DisplayAlert("Resume Route", message, "YES", "NO");
-                if (!result2)
+                var resume = (bool)await DisplayAlert("Resume Route", message, "YES", "NO");
+                if (!resume)
                 {
                     await ClearRouteCurrentValues(getCurrentValuesResponse.currentRunnerRoute_id);
                     await ShowForm(_routeForm);
@@ -1126,7 +1122,6 @@ namespace EvsaLio
                 return;
 
             var performedBy = CurrentRunnerUserClient.FirstInitialLastName;
-            var isDriver = CurrentRunnerUserClient.IsDriver;
 
             var now = Utils.NowMilliseconds();
             var runnerShipmentStopVisit = new RunnerShipmentStopVisit
@@ -1667,8 +1662,8 @@ namespace EvsaLio
 
             var latestVersion = Device.RuntimePlatform == Device.Android ? response.systemSettings.evsaLioAndroidVersion : response.systemSettings.evsaLioIOSVersion;
 
-            long myVersion = 0;
-            long latestVersionNum = 0;
+            long myVersion;
+            long latestVersionNum;
             try { myVersion = Utils.ParseVersion(Version); }
             catch (Exception) { _loginForm.UpdateVersionUI(LoginForm.VersionCheckState.FailedToCheck, "Failed to parse version number."); LoadingOverlay.Hide(); return; }
 
@@ -2094,9 +2089,9 @@ namespace EvsaLio
                 if (item == req)
                     continue;
 
-                if (item is UploadRunnerShipmentStopVisitPhotoRequest itemReq2 && req.runnerShipmentStopVisit.LocalId == itemReq2.LocalVisitId)
+                if (item is UploadRunnerShipmentStopVisitPhotoRequest uploadRequest && req.runnerShipmentStopVisit.LocalId == uploadRequest.LocalVisitId)
                     removeRequests.Enqueue(item);
-                if (item is DeleteRunnerShipmentStopVisitPhotosRequest itemReq3 && req.runnerShipmentStopVisit.LocalId == itemReq3.LocalVisitId)
+                if (item is DeleteRunnerShipmentStopVisitPhotosRequest deleteRequest && req.runnerShipmentStopVisit.LocalId == deleteRequest.LocalVisitId)
                     removeRequests.Enqueue(item);
             }
 

@@ -61,11 +61,11 @@ namespace EvsaLio.Components {
       _scrollLockButton.GestureRecognizers.Add(new TapGestureRecognizer {
         Command = new Command(() => { 
           Device.BeginInvokeOnMainThread(() => {
-            string fa = "\uF023";
-            string fa1 = "\uF13E";
+            string lockedIcon = "\uF023";
+            string unlockedIcon = "\uF13E";
             Label label = _scrollLockButton.Label;
-            bool flag = label.Text == fa;
-            label.Text = flag ? fa1 : fa;
+            bool isLocked = label.Text == lockedIcon;
+            label.Text = isLocked ? unlockedIcon : lockedIcon;
           });
         }) 
       });
@@ -218,21 +218,21 @@ namespace EvsaLio.Components {
     }
 
     private void ToggleHeight() {
-      string fontAwesome1 = "\uF151";
-      string fontAwesome2 = "\uF150";
+      string expandIcon = "\uF151";
+      string collapseIcon = "\uF150";
       Label label = _toggleButton.Label;
-      int num = label.Text == fontAwesome1 ? 1 : 0;
-      HeightRequest = num != 0 ? 200.0 : 45.0;
-      label.Text = num != 0 ? fontAwesome2 : fontAwesome1;
+      bool isCollapsed = label.Text == expandIcon;
+      HeightRequest = isCollapsed ? 200.0 : 45.0;
+      label.Text = isCollapsed ? collapseIcon : expandIcon;
     }
 
     private void ScrollLockAction() {
       Device.BeginInvokeOnMainThread(() => {
-        string fa = "\uF023";
-        string fa1 = "\uF13E";
+        string lockedIcon = "\uF023";
+        string unlockedIcon = "\uF13E";
         Label label = _scrollLockButton.Label;
-        bool flag = label.Text == fa;
-        label.Text = flag ? fa1 : fa;
+        bool isLocked = label.Text == lockedIcon;
+        label.Text = isLocked ? unlockedIcon : lockedIcon;
       });
     }
 

@@ -35,13 +35,13 @@ namespace EvsaLio.Datatier
         static long RoundEven(double f)
         {
             var sign = GetSign(f);
-            var ff = Math.Abs(f);
-            var floor = Math.Floor(ff);
-            var dist = ff - floor;
+            var magnitude = Math.Abs(f);
+            var floor = Math.Floor(magnitude);
+            var dist = magnitude - floor;
 
-            if (dist != 0.5) { return (long)(Math.Floor(ff + 0.5) * sign); }
+            if (dist != 0.5) { return (long)(Math.Floor(magnitude + 0.5) * sign); }
 
-            if (floor % 2 == 1) { return (long)(Math.Ceiling(ff) * sign); }
+            if (floor % 2 == 1) { return (long)(Math.Ceiling(magnitude) * sign); }
 
             return (long)(floor * sign);
         }
@@ -94,13 +94,13 @@ namespace EvsaLio.Datatier
             if (length == 1) { return parts[0] + "." + new string('0', decimalCount); }
             if (length == 2)
             {
-                var length2 = decimalCount - parts[1].Length;
-                length2 = length2 < 0 ? 0 : length2;
+                var padLength = decimalCount - parts[1].Length;
+                padLength = padLength < 0 ? 0 : padLength;
 
                 return parts[0] + "." + (
                     parts[1].Length > decimalCount ?
                     parts[1].Substring(0, decimalCount) :
-                    parts[1] + new string('0', length2)
+                    parts[1] + new string('0', padLength)
                 );
             }
             return "";

@@ -239,14 +239,14 @@ namespace EvsaLio.Datatier {
 			Func<long> fromEnd = () => {
 				int count = 0;
 				for (int day = days; day > 0; day--) {
-					DateTime thedt = new DateTime(year, month, day);
-					if (thedt.DayOfWeek == DayOfWeek.Sunday) {
+					DateTime date = new DateTime(year, month, day);
+					if (date.DayOfWeek == DayOfWeek.Sunday) {
 						count++;
 					}
 					// This is checked on every day, but count only changes on Sundays, so a match
 					// always lands on a Sunday.
 					if (count == Math.Abs(which)) {
-						return DateTimeToTimestamp(thedt);
+						return DateTimeToTimestamp(date);
 					}
 				}
 				return Constants.nullTimestamp;
@@ -255,12 +255,12 @@ namespace EvsaLio.Datatier {
 			Func<long> fromStart = () => {
 				int count = 0;
 				for (int day = 1; day <= days; day++) {
-					DateTime thedt = new DateTime(year, month, day);
-					if (thedt.DayOfWeek == DayOfWeek.Sunday) {
+					DateTime date = new DateTime(year, month, day);
+					if (date.DayOfWeek == DayOfWeek.Sunday) {
 						count++;
 					}
 					if (count == Math.Abs(which)) {
-						return DateTimeToTimestamp(thedt);
+						return DateTimeToTimestamp(date);
 					}
 				}
 				return Constants.nullTimestamp;
@@ -305,10 +305,10 @@ namespace EvsaLio.Datatier {
 		public static bool IsDst(string timezoneCode, long timestamp) {
 			Timezone timezone = GetTimezone(timezoneCode);
 			//"Is this timestamp's year inside the timezone's DST period?" - this is all relative to the timezone passed in, via timezoneCode
-			DateTime thedt = TimestampToDateTime(timestamp);
-			int theyear = thedt.Year;
-			long startDstTimestamp = GetTimestampFromDstDate(theyear, timezone.Dst.StartDstDate) - timezone.UtcOffsetMilliseconds;
-			long endDstTimestamp = GetTimestampFromDstDate(theyear, timezone.Dst.EndDstDate) - timezone.UtcOffsetMilliseconds - timezone.Dst.AdjustmentMilliseconds;
+			DateTime date = TimestampToDateTime(timestamp);
+			int year = date.Year;
+			long startDstTimestamp = GetTimestampFromDstDate(year, timezone.Dst.StartDstDate) - timezone.UtcOffsetMilliseconds;
+			long endDstTimestamp = GetTimestampFromDstDate(year, timezone.Dst.EndDstDate) - timezone.UtcOffsetMilliseconds - timezone.Dst.AdjustmentMilliseconds;
 			return startDstTimestamp <= timestamp && timestamp <= endDstTimestamp;
 		}
 

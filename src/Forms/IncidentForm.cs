@@ -297,8 +297,6 @@ namespace EvsaLio.Forms
             _runnerShipmentStopVisit    = args.RunnerShipmentStopVisit;
             _returnForm                 = args.ReturnForm;
 
-            var scanMode = App.CurrentScanMode;
-
             _trackingNumberField.UpdateEditable(_runnerShipmentHeader.trackingNumber != null? _runnerShipmentHeader.trackingNumber : "");
             _partField.UpdateEditable(_runnerShipmentHeader.partYear + " " + _runnerShipmentHeader.partModel + " - " + _runnerShipmentHeader.productName);
             _notesField.UpdateEditable("");

@@ -96,7 +96,6 @@ namespace EvsaLio.Forms {
                 _currentScanMode = value;
                 _overloadScanningActionBar.IsVisible = value == ScanMode.Overload;
                 _preloadScanningActionBar.IsVisible = value == ScanMode.Preload;
-                _preloadScanningActionBar.IsVisible = value == ScanMode.Preload;
                 UpdatePreloadedShipmentsActionBar();
             }
         }
@@ -146,18 +145,18 @@ namespace EvsaLio.Forms {
                         ActionLabelTapped = HandleTopActionBarActionLabelTapped,
                         RefreshLabelTapped = HandleTopActionBarRefreshLabelTapped
                     }),
-                    ((_overloadScanningActionBar = new LabelAndInfoActionBar {
+                    (_overloadScanningActionBar = new LabelAndInfoActionBar {
                         IsVisible = false,
                         Text = "Performing Overload Scanning",
                         InfoText = "Scanned shipments will be marked overloaded.",
                         BackgroundColor = new ColorProvider(theme => theme.OverloadScanningActionBar),
-                    })),
-                    ((_preloadScanningActionBar = new LabelAndInfoActionBar {
+                    }),
+                    (_preloadScanningActionBar = new LabelAndInfoActionBar {
                         IsVisible = false,
                         Text = "Preloading Mode Active",
                         InfoText = "Scanned shipments will be marked preloaded.",
                         BackgroundColor = new ColorProvider(theme => theme.PreloadScanningActionBar),
-                    })),
+                    }),
                     (_preloadedShipmentsActionBar = new LabelAndInfoActionBar {
                         IsVisible = false,
                         BackgroundColor = new ColorProvider(theme => theme.PreloadedShipmentsActionBar),
@@ -165,7 +164,7 @@ namespace EvsaLio.Forms {
                     }),
                     (_ezTransferActionBar = new EZTransferActionBar { IsVisible = false, Tapped = HandleEZTransferActionBarTapped }),
                     (_ezUnloadActionBar = new EZUnloadActionBar { IsVisible = false, Tapped = HandleEZUnloadActionBarTapped }),
-                    (grid),
+                    grid,
                     (_bottomActionBar = new VerticalTwoLabelActionBar { HeightRequest = 50, Tapped = HandleBottomActionBarTapped }),
                 },
             };
