@@ -29,8 +29,7 @@ namespace EvsaLio
             }
             catch (KeyNotFoundException)
             {
-                var value = await GetObject<T>(oldKey, defaultValue);
-                obj = value;
+                obj = await GetObject<T>(oldKey, defaultValue);
                 await InvalidateObject<T>(oldKey);
                 await InsertObject<T>(key, obj);
             }

@@ -63,7 +63,7 @@ namespace EvsaLio.Forms
         private readonly ActionBar _bottomActionBar;
         private readonly Label _bottomActionBarLeftLabel;
         private readonly Label _bottomActionBarCenterLabel;
-        private readonly Label _bottomActionBarCenterLabel2;
+        private readonly Label _bottomActionBarReportIncidentLabel;
         private readonly Label _bottomActionBarRightLabel;
 
         private readonly Label _imageListLabel;
@@ -222,7 +222,7 @@ namespace EvsaLio.Forms
                         View = new ContentView
                         {
                             Padding = new Thickness(0, 10, 0, 10),
-                            Content = _bottomActionBarCenterLabel2 = new Label
+                            Content = _bottomActionBarReportIncidentLabel = new Label
                             {
                                 Text = "Report Incident",
                                 HorizontalTextAlignment = TextAlignment.Center,
@@ -431,11 +431,11 @@ namespace EvsaLio.Forms
             _bottomActionBarLeftLabel.FontSize = Styles.ContentFontSize(typeof(Label));
             _bottomActionBarRightLabel.FontSize = Styles.ContentFontSize(typeof(Label));
             _bottomActionBarCenterLabel.FontSize = Styles.ContentFontSize(typeof(Label));
-            _bottomActionBarCenterLabel2.FontSize = Styles.ContentFontSize(typeof(Label));
+            _bottomActionBarReportIncidentLabel.FontSize = Styles.ContentFontSize(typeof(Label));
             _bottomActionBarLeftLabel.TextColor = theme.TextColor;
             _bottomActionBarRightLabel.TextColor = theme.TextColor;
             _bottomActionBarCenterLabel.TextColor = theme.TextColor;
-            _bottomActionBarCenterLabel2.TextColor = theme.TextColor;
+            _bottomActionBarReportIncidentLabel.TextColor = theme.TextColor;
 
             _imageListLabel.TextColor = theme.TextColor;
             _imageListLabel.FontSize = Styles.ContentFontSize(typeof(Label));
