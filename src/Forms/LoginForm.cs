@@ -137,10 +137,10 @@ namespace EvsaLio.Forms
             }
             catch
             {
-                var storeName = Device.RuntimePlatform == Device.Android
+                var errorMessage = Device.RuntimePlatform == Device.Android
                     ? "Failed To Open Play Store"
                     : "Failed To Open App Store";
-                await App.DisplayAlert("Error", storeName, "OK");
+                await App.DisplayAlert("Error", errorMessage, "OK");
             }
         }
 
