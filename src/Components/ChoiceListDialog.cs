@@ -94,9 +94,7 @@ namespace EvsaLio.Components
         {
             base.Closed();
 
-            foreach(var choice in _choices)
-                choice.PropertyChanged -= HandleChoicePropertyChanged;
-            _choices.Clear();
+            ClearChoices();
         }
 
         protected override void Closing()
@@ -115,6 +113,14 @@ namespace EvsaLio.Components
         void HandleFilterEntryTextChanged(object sender, TextChangedEventArgs e)
         {
             UpdateListView();
+        }
+
+        // Clear raises a reset without the old items, so their events are unhooked here first
+        void ClearChoices()
+        {
+            foreach(var choice in _choices)
+                choice.PropertyChanged -= HandleChoicePropertyChanged;
+            _choices.Clear();
         }
 
         void HandleChoicesChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -154,9 +160,7 @@ namespace EvsaLio.Components
         {
             _showOptions = options;
 
-            foreach(var choice in _choices)
-                choice.PropertyChanged -= HandleChoicePropertyChanged;
-            _choices.Clear();
+            ClearChoices();
 
             // First try to unselect extra items
             if(!options.IsMultiSelect) {
